@@ -166,7 +166,7 @@ public sealed partial class UninstallService(
         var file = Path.Combine(Environment.SystemDirectory, "msiexec.exe");
         List<string> args = new() { "/x", entry.KeyName, elevation.Silent ? "/qn" : "/qb!", "/norestart" };
         var exit = p.IsSystemScope
-            ? await elevation.RunWindowsAsync(file, args, logLine: true, ct, true)
+            ? await elevation.RunWindowsAsync(file, args, systemScope: true, ct, true)
             : (await UserProcess.RunAsync(file, args, ct, null, TimeSpan.FromMinutes(30), false)).ExitCode;
         // 1641 and 3010 mean the removal succeeded but a restart was started or is required; both
         // count as success, only other nonzero codes fail.
@@ -210,7 +210,7 @@ public sealed partial class UninstallService(
 
         // 3010: Neustart nötig – zählt wie bei msi als Erfolg.
         var exit = p.IsSystemScope
-            ? await elevation.RunWindowsAsync(argv[0], argv.Skip(1).ToList(), logLine: true, ct, false)
+            ? await elevation.RunWindowsAsync(argv[0], argv.Skip(1).ToList(), systemScope: true, ct, false)
             : (await UserProcess.RunAsync(argv[0], argv.Skip(1).ToList(), ct, null, TimeSpan.FromMinutes(30), true)).ExitCode;
         if (exit != 0 && exit != 1641 && exit != 3010)
         {
