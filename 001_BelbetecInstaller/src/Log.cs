@@ -46,7 +46,7 @@ public sealed class Log : IDisposable
             Directory.CreateDirectory(directory);
             FilePath = Path.Combine(directory, $"installer-{DateTime.Now:yyyyMMdd-HHmmss}-{Environment.ProcessId}.log");
             file = new StreamWriter(FilePath, false, new System.Text.UTF8Encoding(false)) { AutoFlush = true };
-            Write(LogLevel.Detail, $"belbetec Installer {Versioning.Versions.Current}, {Platform.PlatformInfo.Current}");
+            Write(LogLevel.Detail, $"belbetec Installer {Versions.Current}, {Platform.PlatformInfo.Current}");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

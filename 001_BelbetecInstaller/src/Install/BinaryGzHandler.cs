@@ -27,12 +27,16 @@ public sealed class BinaryGzHandler : InstallHandler
     static async Task<string> UnpackAndVerifyAsync(InstallContext ctx, CancellationToken ct)
     {
         // The target is resolved here only to borrow its file name for the temporary file.
-        var dest = TargetPaths.Resolve(ctx.Package.Target, ctx.Package.Scope, ctx.Platform);
+        var dest = TargetPaths.Resolve(ctx.Package.Target!, ctx.Package.Scope, ctx.Platform);
         // The temporary file carries the target's file name, so the signature check sees the same
         // name that is later installed.
         var tempFile = Path.Combine(ctx.WorkDir, Path.GetFileName(dest));
         // 2L << 30 = 2 GiB is the limit on the unpacked size.
-        await FileOps.GunzipAsync(ctx.File, tempFile, maxBytes: 2L << 30, ct);
+        await FileOps.GunzipAsync(ctx.File!, tempFile, maxBytes: 2L << 30, ct);
+        // Entpackt entsteht eine einfache Datei; das Programm muss ausführbar sein (Windows kennt das Recht nicht).
+        if (!OperatingSystem.IsWindows())
+            File.SetUnixFileMode(tempFile, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute
+                | UnixFileMode.GroupRead | UnixFileMode.GroupExecute | UnixFileMode.OtherRead | UnixFileMode.OtherExecute);
 
         // Gleicher Mindeststandard für Einzelprogramme: entpacktes Programm ist
         // vor dem Zugriff auf das Ziel zu prüfen.
@@ -43,13 +47,13 @@ public sealed class BinaryGzHandler : InstallHandler
 
     public override async Task<InstallResult> InstallAsync(InstallContext ctx, CancellationToken ct)
     {
-        var dest = TargetPaths.Resolve(ctx.Package.Target, ctx.Package.Scope, ctx.Platform);
+        var dest = TargetPaths.Resolve(ctx.Package.Target!, ctx.Package.Scope, ctx.Platform);
 
         // Unpacks and verifies anew; ReplaceFile runs only if the signature check did not throw.
         var tempFile = await UnpackAndVerifyAsync(ctx, ct);
         ctx.Log.Info("kopiere nach " + dest);
         FileOps.ReplaceFile(tempFile, dest, ctx.Log);
 
-        return new InstallResult(NeedsLogout: false);
+        return new InstallResult(RebootRequired: false);
     }
 }

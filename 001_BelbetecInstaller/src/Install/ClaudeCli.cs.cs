@@ -62,6 +62,15 @@ public sealed partial class ClaudeCli
             if (Path.IsPathFullyQualified(folder)) yield return Path.Combine(folder, os == "windows" ? "claude.exe" : "claude");
     }
 
+    /// <summary>
+    /// Die Fassungen in den Unterordnern von <paramref name="folder"/> (ein Ordner je Version), die neueste
+    /// zuerst; <paramref name="names"/> ist der Weg vom Versionsordner zum Programm.
+    /// </summary>
+    static IEnumerable<string> Windir(string folder, string[] names)
+        => !Directory.Exists(folder) ? [] : Directory.EnumerateDirectories(folder)
+            .OrderByDescending(dir => Path.GetFileName(dir), Comparer<string>.Create(Versions.Compare))
+            .Select(dir => Path.Combine([dir, .. names]));
+
     /// <summary>Die erste Claude-Fassung dieser Maschine, die es wirklich gibt.</summary>
     public static string? Find(PlatformInfo platform)
         => Candidates(platform.Os, Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),

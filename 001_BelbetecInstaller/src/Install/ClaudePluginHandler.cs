@@ -42,12 +42,12 @@ public sealed class ClaudePluginHandler : InstallHandler
         {
             // On Windows the system tar.exe unpacks the archive. A nonzero exit aborts with the
             // last three lines of its output.
-            ProcessResult result = await UserProcess.RunAsync(SystemPaths.SystemTool(@"tar.exe"), ["-xf", ctx.File.FullName, "-C", staging], ct);
+            ProcessResult result = await UserProcess.RunAsync(SystemPaths.SystemTool(@"tar.exe"), ["-xf", ctx.File!, "-C", staging], ct);
             if (result.ExitCode != 0)
                 throw new InstallerException("Archiv lässt sich nicht entpacken: " + Elevation.Tail(result.Combined, 3));
         }
         else
-            FileOps.ExtractZip(ctx.File, staging);
+            FileOps.ExtractZip(ctx.File!, staging);
 
         // Wurzelordner, falls vorhanden, sonst die Wurzel selbst.
         string root = FileOps.SingleTopDirectory(staging) ?? staging;
@@ -112,7 +112,7 @@ public sealed class ClaudePluginHandler : InstallHandler
 
         // The archive is unpacked and checked again here, so InstallAsync does not depend on an
         // earlier VerifyAsync.
-        string target = TargetPaths.Resolve(ctx.Package.Target, ctx.Package.Scope, ctx.Platform);
+        string target = TargetPaths.Resolve(ctx.Package.Target!, ctx.Package.Scope, ctx.Platform);
         string staged = await ExtractAndVerifyAsync(ctx, ct);
         // Without a previous install, oldInfo is the new info, so oldProgram and the restart use
         // the new layout.
@@ -197,8 +197,11 @@ public sealed class ClaudePluginHandler : InstallHandler
     /// <summary>Liegt diese Datei neben dem Ziel, ist ein Tausch nicht zu Ende gekommen.</summary>
     private static string MarkerOf(string target) => target + ".unvollstaendig";
 
+    /// <summary>Plugins gehören zum Claude-Code-Profil des Benutzers – als root landeten sie im Profil von root.</summary>
     private static void RefuseRoot()
     {
+        if (!OperatingSystem.IsWindows() && Elevation.IsPrivileged)
+            throw new InstallerException("Claude-Code-Plugins gehören zum Profil des Benutzers: bitte ohne root (ohne sudo) ausführen.");
     }
 
     /// <summary>Startet die alte Fassung nach einem abgebrochenen Update wieder; Fehler werden nur protokolliert.</summary>
@@ -419,7 +422,7 @@ public sealed class ClaudePluginHandler : InstallHandler
         UserProcess.EnsureSameUser();
         ClaudePluginInfo info = package.ClaudePlugin!;
 
-        string target = TargetPaths.Resolve(package.Target, package.Scope, platform);
+        string target = TargetPaths.Resolve(package.Target!, package.Scope, platform);
         string program = ProgramPath(target, info);
 
         // Remove runs before unregistering, while the program still exists. A nonzero exit aborts
@@ -471,7 +474,7 @@ public sealed class ClaudePluginHandler : InstallHandler
     /// Each external call has a five-minute timeout.
     /// </summary>
     internal Func<string, IReadOnlyList<string>, CancellationToken, IDictionary<string, string>?, Task<ProcessResult>> Run { get; }
-        = (file, args, ct, env) => UserProcess.RunAsync(file, args, ct, env: env, timeout: TimeSpan.FromMinutes(5));
+        = (file, args, ct, env) => UserProcess.RunAsync(file, args, ct, environment: env, timeout: TimeSpan.FromMinutes(5));
 
     /// <summary>Prüft die Signatur der Programme im entpackten Archiv.</summary>
     internal Func<string, InstallContext, CancellationToken, Task> VerifyProgram { get; } = VerifyProgramAsync;

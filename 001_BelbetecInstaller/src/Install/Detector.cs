@@ -56,8 +56,8 @@ public static partial class Detector
         var result = await ProcessRunner.RunAsync(exe, command.Skip(1), ct,
             timeout: TimeSpan.FromSeconds(15));
         // The version may be null if the output contains none; finding the program alone already
-        // means installed. PATH hits are marked Managed.
-        return new InstalledState(true, Versions.FindInText(result.Combined), exe, Managed: true);
+        // means installed. A PATH hit is a copy the installer did not put there.
+        return new InstalledState(true, Versions.FindInText(result.Combined), exe, OutsideInstaller: true);
     }
 
     static async Task<InstalledState> ByRuleAsync(Detection d, Package p, PlatformInfo platform,
@@ -75,7 +75,7 @@ public static partial class Detector
                 "paketverwaltung" => await FromPackageManagerAsync(p.PackageName!, platform, ct),
                 "datei" => File.Exists(TargetPaths.Expand(d.Path!, platform))
                            || Directory.Exists(TargetPaths.Expand(d.Path!, platform))
-                    ? new InstalledState(true) : InstalledState.None,
+                    ? new InstalledState(true, null) : InstalledState.None,
                 _ => InstalledState.None
             };
         }

@@ -1,9 +1,7 @@
 using System.IO;
-using Belbetec.Installer.Extract;
 using Belbetec.Installer.Model;
 using Belbetec.Installer.Net;
 using Belbetec.Installer.Platform;
-using Belbetec.Installer.Policy;
 using Belbetec.Installer.Security;
 using Belbetec.Installer.Service;
 
@@ -12,235 +10,137 @@ namespace Belbetec.Installer.Install;
 /// <summary>
 /// Der Ablauf eines Produkts, gemeinsam für Erstinstallation, Update und Reparatur.
 /// </summary>
-public sealed class InstallService(UpdateService service, PlatformInfo platform, Log log, Elevation elevation, InstalledStore store = null)
+public sealed class InstallService(UpdateService service, PlatformInfo platform, Log log, Elevation elevation, InstalledStore? store = null)
 {
     private readonly UpdateService service = service;
     private readonly PlatformInfo platform = platform;
     private readonly Log log = log;
     private readonly Elevation elevation = elevation;
-    private readonly InstalledStore store = store;
+    private readonly InstalledStore? store = store;
 
-    public Func<string, string> Which { get; init; }
+    public Func<string, string?>? Which { get; init; }
 
     /// <summary>Startet ein Programm im Benutzerkontext; fehlt der Aufruf, startet UserProcess es direkt.</summary>
-    public Func<string, IReadOnlyList<string>, CancellationToken, Task<ProcessResult>> RunAsUser { get; init; }
+    public Func<string, IReadOnlyList<string>, CancellationToken, Task<ProcessResult>>? RunAsUser { get; init; }
 
     public async Task<InstalledState> DetectAsync(ProductOffer offer, CancellationToken ct) =>
         offer.Package is null ? InstalledState.None : await Detector.DetectAsync(offer.Package, platform, ct, true, Which);
 
-    /// <param name="verifyOnly">nur klären, ob etwas zu laden ist — lädt nichts, installiert nichts</param>
-    /// <param name="values">gewählte Werte für eigenständige Optionen — fehlende nimmt das Programm wie abgefragt</param>
-    /// <param name="adoptOwnCopy">eine vorhandene eigene Kopie über ihr eigenes Update aktualisieren</param>
+    /// <param name="verifyOnly">laden und prüfen, was installiert würde — installiert nichts, ändert nichts</param>
+    /// <param name="values">Antworten auf die Abfragen des Pakets — fehlende nehmen ihre Vorgabe</param>
+    /// <param name="userInitiated">vom Benutzer angestoßen, nicht die tägliche Aufgabe: nur dann wird eine eigene Kopie angefasst und ein laufendes Programm beendet</param>
     public async Task<InstallOutcome> InstallAsync(
-        ProductOffer offer, bool onlyIfNewer, IProgress<double> progress,
+        ProductOffer offer, bool onlyIfNewer, IProgress<double>? progress,
         CancellationToken ct, bool verifyOnly = false,
-        IReadOnlyDictionary<string, string> values = null,
-        bool adoptOwnCopy = false, bool stopRunning = true)
+        IReadOnlyDictionary<string, string>? values = null,
+        bool userInitiated = false, bool stopRunning = true)
     {
         var package = offer.Package;
         if (package is null)
-            return await service.RunMetaAsync(offer.ProductId, offer.NewestExpected, offer.Release.ChannelId, ct);
+            throw new InstallerException($"{offer.Name} {offer.Version} ist nicht installierbar: {offer.Reason}", 3);
 
         var state = await Detector.DetectAsync(package, platform, ct, true, Which);
 
-        if (adoptOwnCopy && state.IsInstalled)
-            return await OwnCopyAsync(offer, package, state, ct);
-
-        // Wird das Programm nicht auf das Update vorbereitet, braucht es kein Paket:
-        // die eigene Kopie besagt nur noch, ob und welche Fassung da ist.
-        if (verifyOnly && !stopRunning && state.IsInstalled)
+        // Eine Kopie, die der Benutzer selbst hingelegt hat: die tägliche Aufgabe fasst sie nie an, „update“
+        // aktualisiert sie über ihr eigenes Update (oder sagt, warum nicht), ebenso der Knopf des Fensters, der
+        // nur dort erreichbar ist; „installiere“ legt daneben die eigene Installation des Installers an.
+        if (state.OutsideInstaller && !verifyOnly)
         {
-            // This is the same "equal or newer is current" rule as the full path, but only under
-            // onlyIfNewer. Without it, an installed own copy is always reported as updating on
-            // start.
-            if (onlyIfNewer && state.Version is not null && Versions.Compare(offer.Version, state.Version) <= 0)
+            if (!userInitiated)
             {
-                log.Info($"{offer.Name} {state.Version} ist aktuell (eigene Kopie: {state.Location})");
-                return new InstallOutcome(InstallStatus.AlreadyCurrent, state.Version, false, null);
+                log.Info($"{offer.Name} {state.Version} liegt als eigene Kopie unter {state.Location}; der belbetec Installer aktualisiert sie nicht.");
+                return new InstallOutcome(InstallStatus.OutsideInstaller, state.Version);
             }
-
-            log.Info($"{offer.Name} übernimmt das Update beim Start (eigene Kopie: {state.Location})");
-            return new InstallOutcome(InstallStatus.UpdatesInUse, state.Version, false, null);
+            if (onlyIfNewer || package.Detection?.InPathUpdate is { Count: > 0 } && offer.Release.Latest
+                && state.Version is not null && Versions.Compare(state.Version, offer.Version) < 0)
+                return await OwnCopyAsync(offer, package, state, ct);
+            log.Info($"{offer.Name}: eigene Kopie unter {state.Location} bleibt, der belbetec Installer legt eine eigene Installation an");
         }
-
-        // With onlyIfNewer any detected copy counts as installed. Otherwise only a copy that is
-        // healthy or of unknown health counts, so a damaged copy of the same version falls through
-        // and gets reinstalled as a repair.
-        var installed = onlyIfNewer ? state.IsInstalled : state.IsInstalled && state.HealthyOrUnknown;
-        // Equal versions count as current. A detected copy without a version never short-circuits
-        // here and goes on to the download path.
-        if (installed && state.Version is not null && Versions.Compare(state.Version, offer.Version) >= 0)
+        else if (state.Installed && !state.OutsideInstaller && package.SelfUpdating && !verifyOnly)
+        {
+            log.Info($"{offer.Name} {state.Version} aktualisiert sich selbst – nichts wird angerührt");
+            return new InstallOutcome(InstallStatus.SelfUpdating, state.Version);
+        }
+        // Equal versions count as current; without onlyIfNewer the same or an older version is
+        // installed on purpose (reinstall, going back).
+        else if (onlyIfNewer && state.Installed && state.Version is not null && Versions.Compare(state.Version, offer.Version) >= 0)
         {
             log.Info($"{offer.Name} {state.Version} ist aktuell");
-            return new InstallOutcome(InstallStatus.AlreadyCurrent, state.Version, false, null);
+            return new InstallOutcome(InstallStatus.AlreadyCurrent, state.Version);
         }
 
-        // Was versteckt liegt, fasst der Installer nicht an — eine zweite Kopie entstünde.
-        if (state.Visible is not null && !stopRunning)
+        var handler = Handlers.Find(package.Type) ?? throw new InstallerException($"typ \"{package.Type}\" kennt dieser Installer nicht", 3);
+        // Before anything is fetched: the caller starts the elevated copy, which runs this again.
+        if (!verifyOnly && handler.NeedsElevatedProcess(package, platform) && !Elevation.IsPrivileged)
         {
-            var message = $"{offer.Name} ist eingerichtet, taucht aber nicht auf dem Rechner auf (das Installationsprogramm richtet es nicht ein)."
-                        + $" Installiert wird nur, was angezeigt wird: {state.Visible.Path}";
-            log.Warning($"{offer.Name}: {state.Evidence.FirstOrDefault() ?? "liegt versteckt vor"} — nichts wird angerührt");
-            return new InstallOutcome(InstallStatus.Hidden, null, false, message);
+            log.Info($"{offer.Name}: die Installation braucht Adminrechte");
+            return new InstallOutcome(InstallStatus.NeedsElevatedRestart, state.Version);
         }
-
-        if (verifyOnly)
-        {
-            // The release counts as latest when the version found is at least the offered version,
-            // for example found 2.4 against offered 2.4.
-            var latest = Versions.Compare(offer.Release.VersionFound, offer.Version) >= 0;
-            var repair = latest && !package.IsAnchor;
-            var noDevice = Prerequisites.NoDevice(offer.Product, platform.Machine.TpmPresent,
-                cmos: Catalog.FindInventory(offer.Machine, "cmos_battery") is { Status: InventoryState.Ok });
-            if (noDevice is not null)
-            {
-                log.Info($"{offer.Name} entfällt: {noDevice}");
-                return new InstallOutcome(InstallStatus.NotInstalled, state.Version, false, noDevice);
-            }
-
-            // An installed product needs the package only as a repair, which is latest and not an
-            // anchor. A missing product needs it if the package is download-only or the release is
-            // latest.
-            var installNeeded = state.IsInstalled ? repair : package.IsDownloadOnly() || latest;
-            // Unmet inventory prerequisites block the offer unless the catalog still finds a
-            // qualifying entry for this machine.
-            var offered = installNeeded && (!Prerequisites.UnmetByInventory(offer.Product).Any()
-                || Catalog.Qualifying(offer.Product, offer.Machine) is not null);
-            if (offered)
-            {
-                log.Info($"{offer.Name}: Paket wird geladen — das eigentliche Ziel ist unbeschädigt");
-                return new InstallOutcome(InstallStatus.NotInstalled, state.Version, false, null, LoadsPackage: true);
-            }
-
-            log.Info(installed
-                ? $"{offer.Name} {state.Version} ist aktuell"
-                : $"{offer.Name} {offer.Version} ist für diesem Gerät nicht verfügbar");
-            return new InstallOutcome(installed ? InstallStatus.AlreadyCurrent : InstallStatus.NotInstalled, state.Version);
-        }
+        // pruefe fragt nichts ab; die Werte prüft erst die Installation, dann aber vor dem Laden.
+        var resolved = verifyOnly ? new Dictionary<string, string>() : PromptValues.Resolve(package, values);
 
         var workDir = CreateWorkDir();
         try
         {
             // Every exit below runs the finally block, so the work directory is removed even on
-            // failure or cancellation.
-            var response = await service.CreateDownloadAsync(offer, ct);
-            var handler = InstallHandlerFactory.For(package, platform, Which);
-            string localFile = null;
-
-            if (response.Download is not null)
+            // failure or cancellation. Size and SHA-256 come from the signed manifest.
+            string? file = null;
+            if (handler.NeedsFile)
             {
-                var staged = Path.Combine(workDir, response.Download.FileName);
-                await new Downloader(log).DownloadVerifiedAsync(response.Download, staged, package.IsAnchor, progress, ct);
-                // The handler is chosen again with the downloaded file name, because the first
-                // choice, made without it, may not match the actual file type.
-                handler = InstallHandlerFactory.For(package, platform, Which, response.Download.FileName);
-                if (handler.RequiresAdmin)
-                {
-                    // The signature is checked before staging, so only a file from the expected
-                    // publisher reaches the elevated side. Without admin rights the file is never
-                    // staged and localFile stays null.
-                    await VerifyFileSignatureAsync(staged, ct);
-                    localFile = elevation.Stage(staged);
-                }
-                else
-                    log.Warning($"{handler.DisplayName} hat keine Signatur und nicht die vom Betreiber vorgesehene Rolle — unverpackt, nicht installiert");
+                file = Path.Combine(workDir, package.File!);
+                await new Downloader(log).DownloadVerifiedAsync(service, offer.File.Url!, package.Size!.Value, package.Sha256!, file, progress, ct);
+                if (handler.VerifyFileSignature)
+                    await VerifyFileSignatureAsync(file, ct);
+            }
+            var extras = new Dictionary<string, string>();
+            foreach (var extra in package.ExtraFiles ?? [])
+            {
+                var url = offer.Release.Files.Find(f => f.Name == extra.File)?.Url
+                          ?? throw new VerificationException($"{extra.File} fehlt im Release {offer.Version}");
+                extras[extra.File] = Path.Combine(workDir, extra.File);
+                await new Downloader(log).DownloadVerifiedAsync(service, url, extra.Size, extra.Sha256, extras[extra.File], progress, ct);
             }
 
-            var command = await handler.BuildAsync(response, workDir, localFile, ct, values, Catalog.Entry(offer.Product.Id), stopRunning);
-            log.Info($"{offer.Name}: {command.PlanSummary}");
+            var previous = store?.Load(offer.Project, log);
+            // The handlers unpack anew in InstallAsync, so VerifyAsync gets a work dir of its own.
+            InstallContext Context(string dir) => new()
+            {
+                Offer = offer, Platform = platform, Service = service, Log = log, Elevation = elevation,
+                WorkDir = dir, File = file, ExtraFiles = extras, Values = resolved, Before = state, Previous = previous,
+                LogDirectory = Path.GetDirectoryName(log.FilePath) ?? Log.DefaultDirectory(),
+                // Only a run the user started may stop a running program; the daily task never does.
+                StopRunning = userInitiated && stopRunning,
+            };
+            await handler.VerifyAsync(Context(Directory.CreateDirectory(Path.Combine(workDir, "pruefung")).FullName), ct);
+            if (verifyOnly)
+            {
+                log.Info($"{offer.Name} {offer.Version} geprüft ({package.Type}) – nichts installiert");
+                return new InstallOutcome(InstallStatus.Verified, offer.Version);
+            }
 
+            var ctx = Context(workDir);
             InstallResult result;
-            var refusedHere = false;
-            // The elevated route is used only when the command runs on its own, needs admin rights
-            // and the process is not already admin. Every other case runs the command directly in
-            // this process.
-            if (command.ActsAlone && handler.RequiresAdmin && elevation.Mode != Elevation.ElevationMode.AlreadyAdmin)
+            try
             {
-                var files = new List<ExtraFile>();
-                // Extra files are staged one after another before the elevated run, because the
-                // run receives the collected list. An empty Extras list passes null instead of an
-                // empty array.
-                foreach (var extra in command.Extras)
-                    await extra.StageAsync(extra.Location, platform, elevation, files, Which, line => log.Detail($"{command.DisplayName}: {line}"), ct);
-
-                // Any architecture other than Arm64 is mapped to "amd64".
-                result = await elevation.RunHandlerAsync(platform.Machine.Architecture == CpuArch.Arm64 ? "arm64" : "amd64", new(
-                    command.Run.FileName, command.Run.Arguments, command.Run.VisibleOnDesktop,
-                    progress == null ? null : f => progress.Report(f),
-                    state => log.Info($"{command.DisplayName}: {state}"),
-                    line => log.Detail($"{command.DisplayName}: {line}"),
-                    command.Extras.Count == 0 ? null : files.ToArray()), ct);
-                if (result.FinalState is "stop_failed")
-                {
-                    foreach (var msg in result.Stderr.Split('\n', StringSplitOptions.RemoveEmptyEntries))
-                        log.Info($"{command.DisplayName}: {msg.Trim()}");
-                    log.Warning($"{command.DisplayName}: wird vor {offer.Name} beendet und danach nicht wieder gestartet");
-                }
-                foreach (var warning in Refusal.Notes(result.Stderr))
-                    log.Info($"{command.DisplayName}: {warning}");
-                // Notes are logged before the refusal is evaluated, so they appear even when the
-                // service refuses.
-                var refused = Refusal.Evaluate(result.Stderr, result.ExitCode);
-                if (refused is not null)
-                {
-                    refusedHere = true;
-                    // The exit code is forced to -2 so a refusal can never be treated as success
-                    // below. refusedHere then changes the message and clears UnexpectedExitCode.
-                    result = result with { ExitCode = -2 };
-                    log.Warning($"{command.DisplayName}: Service hat die Installation verweigert, das Setup selbst wurde nicht gestartet");
-                }
+                result = await handler.InstallAsync(ctx, ct);
             }
-            else
+            catch (ProgramRunningException e) when (!ctx.StopRunning)
             {
-                if (command.ActsAlone) log.Info($"{command.DisplayName}: läuft ohne Erhöhung — das Programm ist bereits erhöht oder braucht sie nicht");
-                result = await command.Run.RunAsync(line => log.Detail($"{command.DisplayName}: {line}"), progress, ct);
+                log.Warning($"{offer.Name}: {e.Message}");
+                return new InstallOutcome(InstallStatus.NotApplied, state.Version, false, e.Message);
             }
+            store?.Save(offer);
 
-            // Detection is repeated for up to 45 seconds, because the target may appear with a
-            // delay after the setup exits.
-            var after = await Detector.WaitForTargetAsync(package, platform, TimeSpan.FromSeconds(45), ct, Which);
-
-            // A clean exit is still a mismatch if the expected version is newer than the one
-            // detected. With onlyIfNewer the expected version is the offered one; otherwise it is
-            // the command's display version. For example, expecting 3.1 and finding 3.0 gives
-            // VersionMismatch.
-            if (result.ExitCode == 0 && after.IsInstalled
-                && Versions.Compare(onlyIfNewer ? offer.Version : command.DisplayVersion, after.Version) > 0)
+            // Only what the manifest's rule finds counts, not a copy elsewhere in PATH.
+            var after = await Detector.DetectAsync(package, platform, ct, false);
+            if (after.Installed)
             {
-                log.Warning($"{offer.Name}: der Lauf endete ohne Fehlermeldung, hinterließ aber {after.Version} — noch nicht angekommen");
-                return new InstallOutcome(InstallStatus.VersionMismatch, after.Version, false,
-                    $"Eingerichtet sind {after.Version}, angekommen waren {command.DisplayVersion} (Version von fwupd gelesen).");
+                log.Info($"{offer.Name} ist jetzt als Version {after.Version ?? offer.Version} vorhanden");
+                return new InstallOutcome(InstallStatus.Installed, after.Version ?? offer.Version, result.RebootRequired);
             }
-
-            // The third outcome argument is true only on this branch. The version is included only
-            // if the target was detected.
-            if (result.ExitCode == 0 && (handler.TerminalOnline || result.Online))
-                return new InstallOutcome(InstallStatus.Installed, after.IsInstalled ? after.Version : null, true);
-
-            if (result.ExitCode == 0)
-            {
-                // Download-only packages leave nothing to detect, so success is reported without a
-                // version.
-                if (package.IsDownloadOnly())
-                    return new InstallOutcome(InstallStatus.Installed, null);
-
-                if (after.IsInstalled)
-                {
-                    log.Info($"{offer.Name} ist jetzt als Version {after.Version} vorhanden");
-                    return new InstallOutcome(InstallStatus.Installed, after.Version);
-                }
-
-                log.Warning($"{offer.Name}: Installer meldet Erfolg, aber das Zielprogramm wurde nicht gefunden");
-                return new InstallOutcome(InstallStatus.TargetNotFound, null, false, after.Evidence.FirstOrDefault());
-            }
-
-            var how = refusedHere ? "abgelehnt" : "mit Fehler beendet";
-            var notes = Refusal.Notes(result.Stderr).ToList();
-            // The last note is preferred as the error detail; without notes the exit code is used,
-            // for example "Exit -2".
-            var detail = notes.Count > 0 ? notes.Last() : $"Exit {result.ExitCode}";
-            return new InstallOutcome(InstallStatus.Failed, after.Version, UnexpectedExitCode: !refusedHere,
-                Error: $"{command.DisplayName} hat die Installation {how} — {detail}");
+            log.Warning($"{offer.Name}: Installer meldet Erfolg, aber das Zielprogramm wurde nicht gefunden");
+            return new InstallOutcome(InstallStatus.Installed, null, result.RebootRequired,
+                "Die Installation meldet Erfolg, das Programm wird aber nicht gefunden.");
         }
         finally
         {
@@ -277,7 +177,7 @@ public sealed class InstallService(UpdateService service, PlatformInfo platform,
         log.Info($"{offer.Name}: eigene Kopie {own.Version} → {offer.Version}, starte {Path.GetFileName(own.Location)} {string.Join(' ', args)}");
         // Without RunAsUser, the update runs through UserProcess with a five-minute limit.
         var run = RunAsUser ?? ((file, v, token) => UserProcess.RunAsync(file, v, token, null, TimeSpan.FromMinutes(5), false));
-        var result = await run(own.Location, args, ct);
+        var result = await run(own.Location!, args, ct);
         if (result.Combined.Length > 0)
             log.Detail(result.Combined);
 
@@ -292,7 +192,7 @@ public sealed class InstallService(UpdateService service, PlatformInfo platform,
         }
 
         var after = await Detector.DetectAsync(package, platform, ct, true, Which);
-        string note = null;
+        string? note = null;
         // A copy with no detected version after the update counts as not updated, the same as a
         // lower version.
         if (after.Version is null || Versions.Compare(after.Version, offer.Version) < 0)
