@@ -138,6 +138,9 @@ public sealed class ServiceHandler : InstallHandler
         // Clears read-only and similar attributes on the staged copy before its signature is
         // checked.
         File.SetAttributes(source, FileAttributes.Normal);
+        // Der erste Schritt startet {ziel}: unter Linux und macOS braucht die Kopie das Ausführungsrecht.
+        if (!OperatingSystem.IsWindows())
+            File.SetUnixFileMode(source, (UnixFileMode)0b111_101_101);
         Authenticode.Verify(source, "belbetec Computer & Software e.U.");
         return (source, resolved);
     }
