@@ -57,7 +57,7 @@ public sealed class Log : IDisposable
 
     /// <summary>The conventional log directory under the local application data folder.</summary>
     public static string DefaultDirectory()
-        => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "belbetec", "installer", "logs");
+        => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "belbetec", "installer", "logs");
 
     /// <summary>Detail that helps diagnose a failure and is otherwise noise.</summary>
     public void Detail(string text) => Write(LogLevel.Detail, text);

@@ -390,9 +390,9 @@ internal static class Cli
         var outcome = await s.Installer.InstallAsync(offer, onlyIfNewer, null, ct, false, preset,
                                                      userInitiated: !o.Background);
 
-        if (outcome.Status == InstallStatus.NeedsElevation)
+        if (outcome.Status == InstallStatus.NeedsElevatedRestart)
         {
-            // An elevated copy that still reports NeedsElevation stops here, so it cannot start
+            // An elevated copy that still reports NeedsElevatedRestart stops here, so it cannot start
             // yet another elevated copy.
             if (o.Elevated) throw new InstallerException("Adminrechte fehlen trotz Neustart", 1);
 
@@ -416,24 +416,24 @@ internal static class Cli
         if (o.Json)
             WriteJson(new ResultView
             {
-                Ok = outcome.Status != InstallStatus.Blocked,
+                Ok = outcome.Status != InstallStatus.NotApplied,
                 Product = offer.Project,
                 Version = outcome.Version,
                 RebootRequired = outcome.RebootRequired,
                 Message = outcome.Warning ?? outcome.Status switch
                 {
-                    InstallStatus.UpToDate => "aktuell",
-                    InstallStatus.Declined => "eigene Kopie, nicht angefasst",
-                    InstallStatus.Adopted => "eigene Kopie aktualisiert",
+                    InstallStatus.AlreadyCurrent => "aktuell",
+                    InstallStatus.OutsideInstaller => "eigene Kopie, nicht angefasst",
+                    InstallStatus.UpdatedOwnCopy => "eigene Kopie aktualisiert",
                     InstallStatus.SelfUpdating => "aktualisiert sich selbst, nicht angefasst",
                     _ => "installiert",
                 },
                 LogFile = s.Log.FilePath,
             }, JsonContext.Default.ResultView);
 
-        // Blocked gives 1 only for interactive runs; in the daily task it gives 0, or 3010 when a
+        // NotApplied gives 1 only for interactive runs; in the daily task it gives 0, or 3010 when a
         // reboot is pending.
-        return outcome.Status == InstallStatus.Blocked && !o.Background ? 1 : outcome.RebootRequired ? 3010 : 0;
+        return outcome.Status == InstallStatus.NotApplied && !o.Background ? 1 : outcome.RebootRequired ? 3010 : 0;
     }
 
     private static async Task<Dictionary<string, string>> CollectValuesAsync(
@@ -525,7 +525,7 @@ internal static class Cli
 
         var outcome = await s.Uninstaller.UninstallAsync(product, latest, ct);
         var status = 0;
-        if (outcome.Status == UninstallStatus.NeedsElevation)
+        if (outcome.Status == UninstallStatus.NeedsElevatedRestart)
         {
             if (o.Elevated) throw new InstallerException("Adminrechte fehlen trotz Neustart", 1);
             // Removal needs no version, so an empty string is passed with uninstall set.

@@ -15,7 +15,7 @@ namespace Belbetec.Installer.Setup;
 ///     <c>belbetec-installer einrichten</c>: kopiert dieses Programm in den festen Installationsort und richtet
 ///     die tägliche Programm-Aktualisierung ein (Windows Task Scheduler bzw. systemd-user-Timer). Unter Windows
 ///     zusätzlich: Startmenü, „Apps und Features“ und PATH-Eintrag, damit <c>belbetec-installer</c> in jedem neuen
-///     Terminal funktioniert.
+///     Terminal funktioniert. Unter Linux zusätzlich der Eintrag im Startmenü mit Symbol.
 /// </summary>
 public sealed class LocalSetup(PlatformInfo platform, Log log)
 {
@@ -120,6 +120,7 @@ public sealed class LocalSetup(PlatformInfo platform, Log log)
         else if (platform.Os != "macos")
         {
             await Step("Update-Aufgabe", () => LinuxTimerAsync(exe, ct));
+            await Step("Startmenü", () => LinuxDesktopEntryAsync(exe, ct));
         }
 
         // The state file is written even when some steps failed, so IsSetUp becomes true once the
@@ -340,6 +341,33 @@ public sealed class LocalSetup(PlatformInfo platform, Log log)
         if (result.ExitCode != 0)
             throw new InstallerException("systemctl --user enable: " + Elevation.Tail(result.Combined));
         log.Detail("systemd-Timer belbetec-installer-update.timer aktiv");
+    }
+
+    /// <summary>
+    /// The start-menu entry and its icons (placeholder art embedded in the library), the files that
+    /// RemoveAsync deletes.
+    /// </summary>
+    private static async Task LinuxDesktopEntryAsync(string exe, CancellationToken ct)
+    {
+        foreach (var size in IconSizes)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(IconPath(size))!);
+            await using var icon = typeof(LocalSetup).Assembly.GetManifestResourceStream($"belbetec-installer-{size}.png")!;
+            await using var file = File.Create(IconPath(size));
+            await icon.CopyToAsync(file, ct);
+        }
+        Directory.CreateDirectory(Path.GetDirectoryName(DesktopEntryPath)!);
+        // Exec quotes the path as systemd does: in double quotes, with \, " and % escaped.
+        await File.WriteAllTextAsync(DesktopEntryPath,
+            "[Desktop Entry]\n" +
+            "Type=Application\n" +
+            "Name=belbetec Installer\n" +
+            "Comment=Programme von belbetec installieren und aktualisieren\n" +
+            "Exec=" + SetupFiles.SystemdQuote(exe) + "\n" +
+            "Icon=belbetec-installer\n" +
+            "Terminal=false\n" +
+            "Categories=Utility;\n",
+            new UTF8Encoding(false), ct);
     }
 
     private static void TryDelete(string file)

@@ -175,6 +175,92 @@ public sealed partial class MainWindow
     }
 
     /// <summary>
+    /// Looks for a newer installer (within CheckLimit) and fetches it (within DownloadLimit). Known
+    /// right after the start, it is switched to at once: started, this window closed, true returned.
+    /// Otherwise (later, while the prompt dialog is open, or in a copy that a switch started less than
+    /// SwitchGuard ago) it is fetched beside the open window and the bar offers it. At opening no
+    /// failure keeps the window from opening.
+    /// </summary>
+    private async Task<bool> SwitchToNewerAsync(bool later = false)
+    {
+        try
+        {
+            SelfUpdateInfo? info;
+            using (var check = CancellationTokenSource.CreateLinkedTokenSource(_closing.Token))
+            {
+                check.CancelAfter(CheckLimit);
+                info = await Task.Run(() => _session.SelfUpdate.CheckAsync(check.Token));
+            }
+            if (info is null || _newer?.Version == info.Version)
+                return false;
+
+            var running = TimeSpan.FromMilliseconds(Environment.TickCount64 - _startedAt);
+            bool switched = Environment.GetEnvironmentVariable("BELBETEC_INSTALLER_GEWECHSELT") is not null;
+            if (later || _prompting || _busy || running > StartGrace || (switched && running < SwitchGuard))
+            {
+                // At opening the window loads its catalogue meanwhile.
+                Task offering = OfferNewerAsync(info);
+                if (later)
+                    await offering;
+                return false;
+            }
+
+            _switching = true;
+            SetBusy(true);
+            StatusText.Text = $"Lade die neue Version {info.Version} des belbetec Installers …";
+            try
+            {
+                await DownloadNewerAsync(info, new Progress<double>(v => Progress.Value = v));
+                using Process? process = await _session.StartNewerAsync(NewerArgs, false, _closing.Token, info, NewerEnvironment());
+                if (process is null)
+                    return false;
+            }
+            finally
+            {
+                // _busy has to come off first, or the Closing handler would cancel the close.
+                _switching = false;
+                SetBusy(false);
+            }
+            Close();
+            return true;
+        }
+        catch (Exception e) when (!later)
+        {
+            // Nothing here may keep the window from opening; the failure goes to the log only.
+            if (!_closing.IsCancellationRequested)
+                _session.Log.Warning("Prüfung auf eine neue Version des belbetec Installers: "
+                    + (e is OperationCanceledException ? "keine Antwort in der vorgesehenen Zeit" : e.Message));
+            return false;
+        }
+    }
+
+    /// <summary>Fetches the newer installer beside the open window, then shows the bar for it.</summary>
+    private async Task OfferNewerAsync(SelfUpdateInfo info)
+    {
+        try
+        {
+            await DownloadNewerAsync(info, null);
+            _newer = info;
+            UpdateText.Text = $"Version {info.Version} des belbetec Installers ist da.";
+            UpdateButton.IsEnabled = true;
+            UpdateBar.IsVisible = true;
+        }
+        catch (Exception e)
+        {
+            if (!_closing.IsCancellationRequested)
+                _session.Log.Warning($"Neue Version {info.Version} des belbetec Installers ließ sich nicht laden: "
+                    + (e is OperationCanceledException ? "keine Antwort in der vorgesehenen Zeit" : e.Message));
+        }
+    }
+
+    private async Task DownloadNewerAsync(SelfUpdateInfo info, IProgress<double>? progress)
+    {
+        using var download = CancellationTokenSource.CreateLinkedTokenSource(_closing.Token);
+        download.CancelAfter(DownloadLimit);
+        _session.Log.Info(await Task.Run(() => _session.SelfUpdate.DownloadAsync(info, progress, download.Token)));
+    }
+
+    /// <summary>
     /// Hands over to a newer version. Once a process has started, this window closes; a null
     /// process means there is nothing to switch to, and the bar disappears.
     /// </summary>
@@ -439,7 +525,7 @@ public sealed partial class MainWindow
         {
             InstallOutcome outcome = await Task.Run(() =>
                 _session.Installer.InstallAsync(offer, false, progress, _closing.Token, false, reported, true, true));
-            if (outcome.Status == InstallStatus.NeedsElevation)
+            if (outcome.Status == InstallStatus.NeedsElevatedRestart)
             {
                 Progress.IsIndeterminate = true;
                 int code = await _session.RunElevatedCopyAsync(offer.Project, offer.Version, reported, _closing.Token);
@@ -460,9 +546,9 @@ public sealed partial class MainWindow
             StatusText.Text = outcome is null ? offer.Name + " " + offer.Version + " ist installiert."
                 : outcome.Warning is { } warning ? offer.Name + ": " + warning + (outcome.RebootRequired ? " Bitte den Rechner neu starten." : "")
                 : outcome.Status == InstallStatus.AlreadyCurrent ? offer.Name + " " + outcome.Version + " ist aktuell."
-                : outcome.Status == InstallStatus.KeptOutside ? offer.Name + " liegt als eigene Kopie vor; der belbetec Installer hat nichts geändert."
-                : outcome.Status == InstallStatus.Updated ? offer.Name + " ist auf " + outcome.Version + " aktualisiert."
-                : outcome.Status == InstallStatus.SelfUpdates ? offer.Name + " aktualisiert sich selbst; der belbetec Installer hat nichts geändert."
+                : outcome.Status == InstallStatus.OutsideInstaller ? offer.Name + " liegt als eigene Kopie vor; der belbetec Installer hat nichts geändert."
+                : outcome.Status == InstallStatus.UpdatedOwnCopy ? offer.Name + " ist auf " + outcome.Version + " aktualisiert."
+                : outcome.Status == InstallStatus.SelfUpdating ? offer.Name + " aktualisiert sich selbst; der belbetec Installer hat nichts geändert."
                 : outcome.RebootRequired ? offer.Name + " " + offer.Version + " ist installiert. Bitte den Rechner neu starten."
                 : offer.Name + " " + offer.Version + " ist installiert.";
             if (firstSetup && _session.Setup.IsSetUp)
@@ -518,10 +604,10 @@ public sealed partial class MainWindow
         try
         {
             UninstallOutcome outcome = await Task.Run(() => _session.Uninstaller.UninstallAsync(item.Latest.Project, item.Latest, _closing.Token));
-            if (outcome.Status == UninstallStatus.NeedsElevation)
+            if (outcome.Status == UninstallStatus.NeedsElevatedRestart)
             {
                 // An empty version string is passed when removing with admin rights.
-                int code = await _session.RunElevatedCopyAsync(item.Latest.Project, "", null, _closing.Token, remove: true);
+                int code = await _session.RunElevatedCopyAsync(item.Latest.Project, "", null, _closing.Token, uninstall: true);
                 if (code != 0)
                     throw new InstallerException(
                         $"Entfernen mit Adminrechten meldet Fehler {code}. "
