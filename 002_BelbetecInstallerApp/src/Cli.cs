@@ -333,7 +333,12 @@ internal static class Cli
     {
         var info = await s.SelfUpdate.CheckAsync(ct);
         // null from CheckAsync means no newer installer; this returns 0 without downloading.
-        if (info is null) { s.Log.Info($"belbetec Installer {Versions.Current} ist aktuell"); return 0; }
+        if (info is null)
+        {
+            s.Log.Info($"belbetec Installer {Versions.Current} ist aktuell");
+            if (o.Json) WriteJson(new ResultView { Ok = true, Product = "installer", Version = Versions.Current, Message = "aktuell", LogFile = s.Log.FilePath }, JsonContext.Default.ResultView);
+            return 0;
+        }
         var outcome = await s.SelfUpdate.DownloadAsync(info, null, ct);
         if (o.Json) WriteJson(new ResultView { Ok = true, Product = "installer", Version = info.Version, Message = outcome, LogFile = s.Log.FilePath }, JsonContext.Default.ResultView);
         else Console.WriteLine(outcome);

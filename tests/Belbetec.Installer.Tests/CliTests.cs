@@ -125,4 +125,21 @@ public sealed class CliTests(TestService service)
         Assert.Equal("1.1.0", Json(run).GetProperty("version").GetString());
         Assert.Single(Directory.EnumerateFiles(home, "belbetec-installer", SearchOption.AllDirectories));
     }
+
+    [Fact]
+    public void SetupAndRemoveLeaveTheInstalledPrograms()
+    {
+        Assert.Equal(0, service.Installer(home, "installiere", "beispiel-zip", "--still", "--ohne-einrichten").ExitCode);
+        var files = new[] { ".local/bin/belbetec-installer", ".local/share/applications/belbetec-installer.desktop",
+            ".local/share/icons/hicolor/256x256/apps/belbetec-installer.png" }.Select(f => Path.Combine(home, f)).ToList();
+
+        var setup = service.Installer(home, "einrichten");
+        Assert.Equal(0, setup.ExitCode);
+        Assert.All(files, f => Assert.True(File.Exists(f), f));
+        Assert.Contains("Exec=", File.ReadAllText(files[1]));
+
+        Assert.Equal(0, service.Installer(home, "entfernen").ExitCode);
+        Assert.All(files, f => Assert.False(File.Exists(f), f));
+        Assert.True(File.Exists(Path.Combine(home, ".local", "opt", "beispiel-zip", "werkzeug.exe")));
+    }
 }

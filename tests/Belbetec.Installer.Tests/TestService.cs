@@ -36,8 +36,9 @@ public sealed class TestService : IDisposable
         { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Root };
         if (newer) info.ArgumentList.Add("--neuer-installer");
         var process = Process.Start(info)!;
-        process.OutputDataReceived += (_, _) => { };
-        process.ErrorDataReceived += (_, _) => { };
+        var said = new System.Collections.Concurrent.ConcurrentQueue<string?>();
+        process.OutputDataReceived += (_, e) => said.Enqueue(e.Data);
+        process.ErrorDataReceived += (_, e) => said.Enqueue(e.Data);
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         started.Add(process);
@@ -48,7 +49,7 @@ public sealed class TestService : IDisposable
             try { if (http.GetAsync(source + "katalog.json").Result.StatusCode == HttpStatusCode.OK) return source; }
             catch (AggregateException) { }
         }
-        throw new InvalidOperationException("Die Testquelle (stubs/update-service) startet nicht.");
+        throw new InvalidOperationException("Die Testquelle (stubs/update-service) startet nicht: " + string.Join('\n', said));
     }
 
     /// <summary>Runs the program with the given arguments against the stand-in.</summary>

@@ -178,6 +178,9 @@ public sealed class LocalSetup(PlatformInfo platform, Log log)
         }
         else if (platform.Os != "macos")
         {
+            // disable removes the timers.target.wants link that enable made; the exit code is ignored.
+            if (ProcessRunner.Which("systemctl") is { } systemctl)
+                await ProcessRunner.RunAsync(systemctl, ["--user", "disable", "--now", "belbetec-installer-update.timer"], ct);
             TryDelete(Path.Combine(SystemdUserDir, "belbetec-installer-update.timer"));
             TryDelete(Path.Combine(SystemdUserDir, "belbetec-installer-update.service"));
             TryDelete(DesktopEntryPath);
@@ -185,7 +188,8 @@ public sealed class LocalSetup(PlatformInfo platform, Log log)
         }
 
         TryDelete(StateFile);
-        if (RunningInstalled)
+        // Linux and macOS delete a running file directly (the else branch).
+        if (RunningInstalled && platform.Os == "windows")
         {
             var dir = Path.GetDirectoryName(exe);
             // The running executable cannot delete itself on Windows, so a detached cmd waits
