@@ -41,6 +41,8 @@ public sealed partial class MainWindow : Window
         InstallButton.Click += async (_, e) => await OnInstallAsync(e);
         RemoveButton.Click += async (_, _) => await OnRemoveAsync();
         UpdateButton.Click += async (_, _) => await OnSelfUpdateAsync();
+        // The caret moves no view while the log is closed: opened, it shows the newest line.
+        LogExpander.Expanded += (_, _) => Dispatcher.UIThread.Post(() => LogBox.ScrollToLine(LogBox.GetLineCount() - 1), DispatcherPriority.Loaded);
         VersionText.Text = "Version " + Versions.Current;
         // Der zweite Aufruf holt dieses Fenster nach vorn; ein Installer, der im Hintergrund
         // wartet, ist einer, bei dem nichts passiert.
