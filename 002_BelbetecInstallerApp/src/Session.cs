@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Text.Json;
 using Belbetec.Installer.Install;
@@ -26,13 +25,15 @@ internal sealed class Session : IDisposable
     public LocalSetup Setup { get; }
     public SelfUpdate SelfUpdate { get; }
 
+    private readonly Elevation elevation;
+
     public Session(bool includeSelf = false, bool silent = false, string? source = null)
     {
         Log = new Log(Log.DefaultDirectory());
         Platform = PlatformInfo.Current;
         Service = new UpdateService(UpdateService.ResolveBase(source));
         var signature = ManifestSignature.FromSettings();
-        var elevation = new Elevation(silent);
+        elevation = new Elevation(silent);
         var store = new InstalledStore(InstalledStore.DefaultRoot(Platform), signature);
         Catalog = new CatalogService(Service, Platform, signature, Log);
         Installer = new InstallService(Service, Platform, Log, elevation, store);
@@ -92,17 +93,8 @@ internal sealed class Session : IDisposable
         {
             if (OperatingSystem.IsWindows())
             {
-                try
-                {
-                    using var process = Process.Start(new ProcessStartInfo(self, ProcessRunner.JoinWindowsArguments(args))
-                        { UseShellExecute = true, Verb = "runas" })!;
-                    await process.WaitForExitAsync(ct);
-                    return process.ExitCode;
-                }
-                catch (Win32Exception ex) when (ex.NativeErrorCode == 1223)
-                {
-                    return 1223;
-                }
+                try { return await elevation.RunWindowsAsync(self, args, systemScope: true, ct, hideWindow: false); }
+                catch (InstallerException ex) when (ex.ExitCode == 1223) { return 1223; }
             }
             if (OperatingSystem.IsMacOS())
             {

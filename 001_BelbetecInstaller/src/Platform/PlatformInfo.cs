@@ -33,6 +33,9 @@ public sealed class PlatformInfo(string os, string arch, LinuxFamily linux = Lin
 
     public static PlatformInfo Current { get; } = Detect();
 
+    /// <summary>Ein Paket für dieses System; universal zählt unter macOS.</summary>
+    public bool Fits(string os, string arch) => os == Os && (arch == Arch || os == "macos" && arch == "universal");
+
     public override string ToString() => Platform switch
     {
         Platforms.Windows => $"Windows ({Arch})",

@@ -54,7 +54,7 @@ public sealed class CatalogService(UpdateService service, PlatformInfo platform,
     /// <summary>Jedes Produkt des Katalogs für dieses System; was bei einem schiefgeht, wird ein CatalogProblem.</summary>
     public async Task<CatalogResult> ListAsync(CancellationToken ct)
     {
-        var entries = (await service.CatalogAsync(ct)).Where(e => e.Platforms.Any(p => Fits(p.Os, p.Arch))).ToList();
+        var entries = (await service.CatalogAsync(ct)).Where(e => e.Platforms.Any(p => platform.Fits(p.Os, p.Arch))).ToList();
         var loaded = await Task.WhenAll(entries.Select(async entry =>
         {
             try
@@ -109,7 +109,7 @@ public sealed class CatalogService(UpdateService service, PlatformInfo platform,
             return Offer(null, manifestFile,
                 $"{manifest.Name} {release.Version} braucht den belbetec Installer {min} (dieser: {Versions.Current}).", true);
 
-        var candidates = manifest.Packages.Where(p => Fits(p.Os, p.Arch)).OrderBy(p => p.Arch == platform.Arch ? 0 : 1).ToList();
+        var candidates = manifest.Packages.Where(p => platform.Fits(p.Os, p.Arch)).OrderBy(p => p.Arch == platform.Arch ? 0 : 1).ToList();
         if (candidates.Count == 0) return Offer(null, manifestFile, $"{manifest.Name} gibt es nicht für {platform}");
         string? firstReason = null;
         foreach (var package in candidates)
@@ -143,8 +143,4 @@ public sealed class CatalogService(UpdateService service, PlatformInfo platform,
         file is null ? $"{name} fehlt in Version {release.Version}"
         : file.Check is not { IsOk: true } ? $"Prüfung von {name} durch den Update-Dienst: {file.Check?.Status ?? "fehlt"}{(file.Check?.Detail is { } d ? $" ({d})" : "")}"
         : null;
-
-    /// <summary>Für dieses System; universal zählt unter macOS.</summary>
-    private bool Fits(string os, string arch) =>
-        os == platform.Os && (arch == platform.Arch || os == "macos" && arch == "universal");
 }

@@ -46,7 +46,7 @@ public sealed class SelfUpdate(UpdateService service, PlatformInfo platform, Man
 
         if (Versions.Compare(manifest.Version, Versions.Current) <= 0) return null;
         var file = manifest.Files
-            .Where(f => f.Os == platform.Os && (f.Arch == platform.Arch || f.Os == "macos" && f.Arch == "universal"))
+            .Where(f => platform.Fits(f.Os, f.Arch))
             .OrderBy(f => f.Arch == platform.Arch ? 0 : 1).FirstOrDefault();
         if (file is null)
         {
