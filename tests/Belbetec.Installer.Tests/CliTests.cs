@@ -89,6 +89,22 @@ public sealed class CliTests(TestService service)
     }
 
     [Fact]
+    public void OwnCopyOnPathIsUpdatedOnlyOnRequest()
+    {
+        // A copy the installer did not put there, in ~/bin (on PATH for every run), that updates itself with --update.
+        var copy = Path.Combine(Directory.CreateDirectory(Path.Combine(home, "bin")).FullName, "beispiel-binaer");
+        File.WriteAllText(copy, "#!/bin/sh\nv=0.9.0\n[ \"$1\" = --update ] && sed -i s/^v=0.9.0/v=1.0.0/ \"$0\"\necho \"Beispiel $v\"\n");
+        File.SetUnixFileMode(copy, (UnixFileMode)0b111_101_101);
+        Assert.Equal(0, service.Installer(home, "update", "--alle", "--hintergrund", "--still").ExitCode);
+        Assert.Contains("v=0.9.0", File.ReadAllText(copy));
+
+        var run = service.Installer(home, "update", "beispiel-binaer", "--still");
+        Assert.Equal(0, run.ExitCode);
+        Assert.Contains("aktualisiert (eigene Kopie)", run.Output + run.Error);
+        Assert.Contains("v=1.0.0", File.ReadAllText(copy));
+    }
+
+    [Fact]
     public void PromptsAreAskedAndSecretsChecked()
     {
         var run = service.Installer(home, "installiere", "beispiel-dienst", "--still", "--ohne-einrichten");

@@ -63,7 +63,7 @@ public sealed class TestService : IDisposable
         info.Environment.Remove("XDG_DATA_HOME");
         info.Environment["BELBETEC_INSTALLER_QUELLE"] = source;
         info.Environment["BELBETEC_INSTALLER_SCHLUESSEL"] = TestKey;
-        info.Environment["PATH"] = Path.Combine(Root, "stubs", "claude") + ":" + Environment.GetEnvironmentVariable("PATH");
+        info.Environment["PATH"] = Path.Combine(home, "bin") + ":" + Path.Combine(Root, "stubs", "claude") + ":" + Environment.GetEnvironmentVariable("PATH");
         using var process = Process.Start(info)!;
         process.StandardInput.Close();
         var output = process.StandardOutput.ReadToEndAsync();

@@ -246,10 +246,10 @@ public static class UserProcess
     private const uint WAIT_TIMEOUT = 258;
 
     /// <summary>
-    /// The shell route is used only when this process is elevated with a full token; otherwise the
+    /// The shell route is used only on Windows when this process is elevated with a full token; otherwise the
     /// normal runner starts the program directly.
     /// </summary>
-    private static bool ViaShell => Elevation.IsPrivileged && ShellToken.ElevationType() == TokenElevationTypeFull;
+    private static bool ViaShell => OperatingSystem.IsWindows() && Elevation.IsPrivileged && ShellToken.ElevationType() == TokenElevationTypeFull;
 
     public static Task<ProcessResult> RunAsync(string file, IReadOnlyList<string> args, CancellationToken ct,
         IDictionary<string, string>? environment = null, TimeSpan? timeout = null, bool visible = false)
