@@ -11,6 +11,7 @@ namespace Belbetec.Installer.App;
 internal static class Program
 {
     private const string InstanceName = "belbetec-installer";
+    private const int ATTACH_PARENT_PROCESS = -1;
 
     /// <summary>Holt das offene Fenster nach vorn; das Fenster setzt es, solange es offen ist.</summary>
     public static Action? ShowWindow;
@@ -18,7 +19,12 @@ internal static class Program
     [STAThread]
     public static int Main(string[] args)
     {
-        if (args is not ([] or ["--intern-oberflaeche"])) return Cli.Run(args);
+        if (args is not ([] or ["--intern-oberflaeche"]))
+        {
+            // A WinExe has no console of its own: output goes to the console the command was typed in, if there is one.
+            if (OperatingSystem.IsWindows()) Native.AttachConsole(ATTACH_PARENT_PROCESS);
+            return Cli.Run(args);
+        }
 
         SingleInstance? guard = null;
         if (OperatingSystem.IsWindows())

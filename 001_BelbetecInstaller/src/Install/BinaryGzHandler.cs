@@ -40,7 +40,7 @@ public sealed class BinaryGzHandler : InstallHandler
 
         // Gleicher Mindeststandard für Einzelprogramme: entpacktes Programm ist
         // vor dem Zugriff auf das Ziel zu prüfen.
-        Authenticode.Verify(tempFile, "Beispiel Signatur GmbH");
+        Authenticode.Verify(tempFile, "belbetec Computer & Software e.U.");
         ctx.Log.Info("Signatur des Programms geprüft");
         return tempFile;
     }

@@ -493,7 +493,7 @@ public sealed class ClaudePluginHandler : InstallHandler
             // Windows: Authenticode aller Programme im Archiv.
             List<string> exes = Directory.EnumerateFiles(root, "*.exe", SearchOption.AllDirectories).ToList();
             foreach (string exe in exes)
-                Authenticode.Verify(exe, "Example Publisher");
+                Authenticode.Verify(exe, "belbetec Computer & Software e.U.");
             ctx.Log.Info($"Signatur von {exes.Count} Programm(en) geprüft");
         }
         else if (ctx.Platform.Platform == Platform.Platforms.MacOs)

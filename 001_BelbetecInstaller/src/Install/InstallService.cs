@@ -209,7 +209,7 @@ public sealed class InstallService(UpdateService service, PlatformInfo platform,
 
     /// <summary>Prüft die Authenticode-Signatur der Datei auf den erwarteten Herausgeber.</summary>
     private async Task VerifyFileSignatureAsync(string file, CancellationToken ct) =>
-    Authenticode.Verify(file, "Contoso Ltd.");
+    Authenticode.Verify(file, "belbetec Computer & Software e.U.");
 
     private static string CreateWorkDir()
     {

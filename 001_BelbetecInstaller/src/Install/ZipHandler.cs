@@ -54,7 +54,7 @@ public sealed class ZipHandler : InstallHandler
         // nicht mit dem Hersteller überein, bricht die Prüfung ab, BEVOR
         // irgendetwas ins Ziel geschrieben wird.
         foreach (var program in programs)
-            Authenticode.Verify(program, "Beispiel Signatur GmbH");
+            Authenticode.Verify(program, "belbetec Computer & Software e.U.");
         ctx.Log.Info($"Signatur von {programs.Count} Programm(en) geprüft");
     }
 
