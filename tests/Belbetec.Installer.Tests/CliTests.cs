@@ -48,7 +48,7 @@ public sealed class CliTests(TestService service)
     [Fact]
     public void InstallStatusUpdateAndRemove()
     {
-        var target = Path.Combine(home, ".local", "opt", "beispiel-zip", "werkzeug.exe");
+        var target = Path.Combine(home, ".local", "opt", "beispiel-zip", "werkzeug");
         var install = service.Installer(home, "installiere", "beispiel-zip", "--version", "1.0.0", "--still", "--ohne-einrichten", "--json");
         Assert.Equal(0, install.ExitCode);
         Assert.Equal("1.0.0", Json(install).GetProperty("version").GetString());
@@ -156,6 +156,6 @@ public sealed class CliTests(TestService service)
 
         Assert.Equal(0, service.Installer(home, "entfernen").ExitCode);
         Assert.All(files, f => Assert.False(File.Exists(f), f));
-        Assert.True(File.Exists(Path.Combine(home, ".local", "opt", "beispiel-zip", "werkzeug.exe")));
+        Assert.True(File.Exists(Path.Combine(home, ".local", "opt", "beispiel-zip", "werkzeug")));
     }
 }

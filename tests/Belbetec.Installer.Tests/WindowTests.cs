@@ -46,7 +46,7 @@ public sealed class WindowTests(TestService service)
     [Fact]
     public Task InstallUpdateAndGoBack() => InWindow(service.Source, async window =>
     {
-        var target = Path.Combine(home, ".local", "opt", "beispiel-zip", "werkzeug.exe");
+        var target = Path.Combine(home, ".local", "opt", "beispiel-zip", "werkzeug");
         Select(window, await Loaded(window), "beispiel-zip");
         await Install(window, "1.0.0", "1.0.0 installieren", "1.0.0 installiert");
         Assert.True(File.Exists(target));
@@ -84,7 +84,7 @@ public sealed class WindowTests(TestService service)
     [Fact]
     public async Task RemoveTakesTwoClicks()
     {
-        var target = Path.Combine(home, ".local", "opt", "beispiel-zip", "werkzeug.exe");
+        var target = Path.Combine(home, ".local", "opt", "beispiel-zip", "werkzeug");
         Assert.Equal(0, service.Installer(home, "installiere", "beispiel-zip", "--still", "--ohne-einrichten").ExitCode);
         await InWindow(service.Source, async window =>
         {

@@ -46,8 +46,9 @@ public sealed class ZipHandler : InstallHandler
                      || f.EndsWith(".msi", StringComparison.OrdinalIgnoreCase))
             .ToList();
 
-        // An archive without any .exe or .msi fails verification, so nothing is written.
-        if (programs.Count == 0)
+        // On Windows an archive without any .exe or .msi fails verification, so nothing is written;
+        // archives for macOS and Linux hold no such files.
+        if (programs.Count == 0 && ctx.Platform.Os == "windows")
             throw new VerificationException("Archiv enthält kein Programm (.exe)");
 
         // Jedes Programm im Archiv einzeln prüfen: stimmt ein einziges Programm
