@@ -82,7 +82,8 @@ internal static class Cli
             if (!options.Json) s.Log.Message += Print;
             return RunAsync(s, options, cts.Token).GetAwaiter().GetResult();
         }
-        catch (OperationCanceledException)
+        // Only Ctrl+C counts as cancelled; any other cancellation is a failure below.
+        catch (OperationCanceledException) when (cts.IsCancellationRequested)
         {
             Console.Error.WriteLine("abgebrochen");
             return 1223;

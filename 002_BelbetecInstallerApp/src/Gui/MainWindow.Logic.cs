@@ -380,6 +380,7 @@ public sealed partial class MainWindow
     private void ShowOffer(ProductOffer offer, InstalledState state, string latestVersion)
     {
         _selectedOffer = offer;
+        _installOffered = false;
         ProductName.Text = offer.Name;
         ProductInitial.Text = ProductItem.InitialOf(offer.Project);
         Bitmap? icon = _icons.GetValueOrDefault(offer.Project);
@@ -464,6 +465,7 @@ public sealed partial class MainWindow
             {
                 PackageInfo.Text += " „Update“ startet das eigene Update des Programms.";
                 InstallButton.Content = $"Update auf {offer.Version}";
+                _installOffered = true;
                 InstallButton.IsEnabled = !_busy;
             }
             else
@@ -486,6 +488,7 @@ public sealed partial class MainWindow
             0 => "Erneut installieren",
             _ => $"Zurück auf {offer.Version}",
         } : $"{offer.Version} installieren";
+        _installOffered = true;
         InstallButton.IsEnabled = !_busy;
     }
 
@@ -652,7 +655,7 @@ public sealed partial class MainWindow
         Products.IsEnabled = !value;
         // The version box is unlocked only when there is a choice.
         VersionBox.IsEnabled = !value && VersionBox.ItemCount > 1;
-        InstallButton.IsEnabled = !value && _selectedOffer is { Installable: true };
+        InstallButton.IsEnabled = !value && _selectedOffer is { Installable: true } && _installOffered;
         Progress.IsVisible = value;
         Progress.IsIndeterminate = false;
         Progress.Value = 0;

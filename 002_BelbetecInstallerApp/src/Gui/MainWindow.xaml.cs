@@ -17,6 +17,8 @@ public sealed partial class MainWindow : Window
     private readonly CancellationTokenSource _closing = new();
     private readonly Dictionary<string, Bitmap> _icons = [];
     private ProductOffer? _selectedOffer;
+    /// <summary>Whether ShowOffer offered the Install button for the shown offer; SetBusy keeps to it.</summary>
+    private bool _installOffered;
     private bool _busy;
     /// <summary>
     /// Start time in milliseconds since system start, independent of changes to the clock.
