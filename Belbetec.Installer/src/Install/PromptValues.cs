@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Belbetec.Installer.Model;
 
 namespace Belbetec.Installer.Install;
@@ -24,4 +25,8 @@ public static partial class PromptValues
         }
         return resolved;
     }
+
+    // Formprüfung für geheime Eingaben.
+    [GeneratedRegex(@"^[A-Za-z0-9._~+/=:-]{1,500}$")]
+    private static partial Regex SecretText();
 }

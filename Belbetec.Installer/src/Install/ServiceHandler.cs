@@ -131,8 +131,7 @@ public sealed class ServiceHandler : InstallHandler
         // target name would collide in the work folder.
         var source = Path.Combine(folder, Path.GetFileName(resolved));
         if (downloaded.EndsWith(".gz", StringComparison.Ordinal))
-            await FileOps.GunzipAsync(downloaded, source,
-                2147483648L, ct);
+            await FileOps.GunzipAsync(downloaded, source, maxBytes: 2L << 30, ct);
         else
             File.Copy(downloaded, source);
         // Clears read-only and similar attributes on the staged copy before its signature is
@@ -140,7 +139,8 @@ public sealed class ServiceHandler : InstallHandler
         File.SetAttributes(source, FileAttributes.Normal);
         // Der erste Schritt startet {ziel}: unter Linux und macOS braucht die Kopie das Ausführungsrecht.
         if (!OperatingSystem.IsWindows())
-            File.SetUnixFileMode(source, (UnixFileMode)0b111_101_101);
+            File.SetUnixFileMode(source, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute
+                | UnixFileMode.GroupRead | UnixFileMode.GroupExecute | UnixFileMode.OtherRead | UnixFileMode.OtherExecute);
         Authenticode.Verify(source, "belbetec Computer & Software e.U.");
         return (source, resolved);
     }
@@ -199,11 +199,4 @@ public sealed class ServiceHandler : InstallHandler
             }
         }
     }
-}
-
-public static partial class PromptValues
-{
-    // Formprüfung für geheime Eingaben.
-    [System.Text.RegularExpressions.GeneratedRegex(@"^[A-Za-z0-9._~+/=:-]{1,500}$")]
-    private static partial Regex SecretText();
 }
