@@ -2,7 +2,7 @@ using Belbetec.Installer.Model;
 
 namespace Belbetec.Installer.Install;
 
-/// <summary>Was der Installer beim Installieren mit der bereits vorhandenen Installation tut.</summary>
+/// <summary>Einordnung einer installierten Version gegenüber der im Kanal veröffentlichten.</summary>
 public static class Channel
 {
     /// <summary>Einordnung einer installierten Version gegenüber der jeweils veröffentlichten.</summary>
@@ -20,7 +20,8 @@ public static class Channel
 
     /// <summary>Ob die Installation neuer ist als das, was der Kanal anbietet.</summary>
     public static bool IsAhead(InstalledState state, string latest, bool selfUpdating)
-        // Beim Selbst-Aktualisieren ist der Installer selbst die Kopie, die ersetzt wird.
+        // Ein Produkt, das sich selbst aktualisiert, darf der veröffentlichten Version voraus sein; als
+        // neuer zählt dann nur eine eigene Kopie.
         => Classify(state, latest) == VersionStand.Ahead && (!selfUpdating || state.OutsideInstaller);
 
     /// <summary>

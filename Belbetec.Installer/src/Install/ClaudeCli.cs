@@ -8,7 +8,7 @@ namespace Belbetec.Installer.Install;
 /// Claude Code steuern: sein Programm finden und die Erweiterungen über dessen eigene
 /// Erweiterungsverwaltung eintragen.
 /// </summary>
-public sealed partial class ClaudeCli
+public sealed class ClaudeCli
 {
     readonly Func<string, IReadOnlyList<string>, CancellationToken, IDictionary<string, string>?,
         Task<ProcessResult>> run;
@@ -43,13 +43,13 @@ public sealed partial class ClaudeCli
             var data = Path.Combine(localAppData ?? Path.Combine(home, "AppData", "Local"), "Claude-Data");
             if (Directory.Exists(data))
                 foreach (var dir in Directory.EnumerateDirectories(data, "claude_*").Order(StringComparer.Ordinal))
-                foreach (var hit in Windir(Path.Combine(dir, "claude-code"), ["claude.exe"])) yield return hit;
+                foreach (var hit in NewestVersionsFirst(Path.Combine(dir, "claude-code"), ["claude.exe"])) yield return hit;
             yield return Path.Combine(home, ".local", "bin", "claude.exe");
         }
         else
         {
             if (os == "macos")
-                foreach (var hit in Windir(
+                foreach (var hit in NewestVersionsFirst(
                     Path.Combine(home, "Library", "Application Support", "Claude", "claude-code"),
                     ["claude.app", "Contents", "MacOS", "claude"])) yield return hit;
             yield return Path.Combine(home, ".local", "bin", "claude");
@@ -66,7 +66,7 @@ public sealed partial class ClaudeCli
     /// Die Fassungen in den Unterordnern von <paramref name="folder"/> (ein Ordner je Version), die neueste
     /// zuerst; <paramref name="names"/> ist der Weg vom Versionsordner zum Programm.
     /// </summary>
-    static IEnumerable<string> Windir(string folder, string[] names)
+    static IEnumerable<string> NewestVersionsFirst(string folder, string[] names)
         => !Directory.Exists(folder) ? [] : Directory.EnumerateDirectories(folder)
             .OrderByDescending(dir => Path.GetFileName(dir), Comparer<string>.Create(Versions.Compare))
             .Select(dir => Path.Combine([dir, .. names]));

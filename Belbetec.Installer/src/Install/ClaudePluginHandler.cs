@@ -22,7 +22,7 @@ public sealed class ClaudePluginHandler : InstallHandler
 
     public override bool NeedsTarget => true;
 
-    public override string? Problem(Model.Package p) => ManifestValidator.ClaudePluginProblem(p);
+    public override string? Problem(Package p) => ManifestValidator.ClaudePluginProblem(p);
 
     public override async Task VerifyAsync(InstallContext ctx, CancellationToken ct)
         => await ExtractAndVerifyAsync(ctx, ct);
@@ -42,7 +42,7 @@ public sealed class ClaudePluginHandler : InstallHandler
         {
             // On Windows the system tar.exe unpacks the archive. A nonzero exit aborts with the
             // last three lines of its output.
-            ProcessResult result = await UserProcess.RunAsync(SystemPaths.SystemTool(@"tar.exe"), ["-xf", ctx.File!, "-C", staging], ct);
+            ProcessResult result = await UserProcess.RunAsync(SystemPaths.SystemTool("tar.exe"), ["-xf", ctx.File!, "-C", staging], ct);
             if (result.ExitCode != 0)
                 throw new InstallerException("Archiv lässt sich nicht entpacken: " + Elevation.Tail(result.Combined, 3));
         }
@@ -320,12 +320,12 @@ public sealed class ClaudePluginHandler : InstallHandler
 
         // The new version's BeforeUpdate stops the new program before its folder is removed.
         // Errors are only logged.
-        List<string>? beforeRemove = info.BeforeUpdate;
-        if (beforeRemove is { Count: > 0 } && File.Exists(ProgramPath(target, info)))
+        List<string>? beforeUpdate = info.BeforeUpdate;
+        if (beforeUpdate is { Count: > 0 } && File.Exists(ProgramPath(target, info)))
         {
             try
             {
-                await Run(ProgramPath(target, info), beforeRemove, ct, null);
+                await Run(ProgramPath(target, info), beforeUpdate, ct, null);
             }
             catch (Exception ex)
             {
@@ -416,7 +416,7 @@ public sealed class ClaudePluginHandler : InstallHandler
         }
     }
 
-    public async Task RemoveAsync(Model.Package package, PlatformInfo platform, Log log, CancellationToken ct)
+    public async Task RemoveAsync(Package package, PlatformInfo platform, Log log, CancellationToken ct)
     {
         RefuseRoot();
         UserProcess.EnsureSameUser();
@@ -503,9 +503,9 @@ public sealed class ClaudePluginHandler : InstallHandler
                 throw new VerificationException($"Signatur von {Path.GetFileName(program)} ungültig: " + Elevation.Tail(signature.Combined, 2));
             // A failed notarization check only warns, because it can fail for lack of network. A
             // bad signature on the line before aborts.
-            ProcessResult result = await ProcessRunner.RunAsync("/usr/bin/codesign", ["--verify", "--strict", "--check-notarization", program], ct);
-            if (result.ExitCode != 0)
-                ctx.Log.Warning("Notarisierung nicht bestätigt (offline?): " + Elevation.Tail(result.Combined, 2));
+            ProcessResult notarization = await ProcessRunner.RunAsync("/usr/bin/codesign", ["--verify", "--strict", "--check-notarization", program], ct);
+            if (notarization.ExitCode != 0)
+                ctx.Log.Warning("Notarisierung nicht bestätigt (offline?): " + Elevation.Tail(notarization.Combined, 2));
             ctx.Log.Info("Signatur geprüft");
         }
     }

@@ -28,9 +28,9 @@ public sealed class ExeHandler : InstallHandler
         var updating = ctx.Before.Installed && (ctx.Before.Version == null || Versions.Compare(ctx.Before.Version, ctx.Offer.Version) < 0);
         // The first element of the detection command is taken as the program path to check or
         // stop.
-        if (ctx.Package.StopRunning && updating && ctx.Package.Detection?.Command is { Count: > 0 } cmd0)
+        if (ctx.Package.StopRunning && updating && ctx.Package.Detection?.Command is { Count: > 0 } detectionCommand)
         {
-            var target = TargetPaths.Expand(cmd0[0], ctx.Platform);
+            var target = TargetPaths.Expand(detectionCommand[0], ctx.Platform);
             // Only a caller that permits stopping ends the program; otherwise a running program
             // aborts the update with a dedicated exception.
             if (ctx.StopRunning) await RunningProgram.StopAsync(target, ctx.Log, ct);

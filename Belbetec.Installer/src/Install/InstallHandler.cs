@@ -12,7 +12,7 @@ public sealed class InstallContext
 {
     public required ProductOffer Offer { get; init; }
     /// <summary>
-    /// Goes to the offer on every access; unlike Load, this does not check for null.
+    /// Goes to the offer on every access; Offer.Package may be null and this does not check.
     /// </summary>
     public Package Package => Offer.Package;
     public required PlatformInfo Platform { get; init; }

@@ -158,7 +158,7 @@ public sealed class InstallService(UpdateService service, PlatformInfo platform,
         if (own.Version is not null && Versions.Compare(offer.Version, own.Version) <= 0)
         {
             log.Info($"{offer.Name} {own.Version} ist aktuell (eigene Kopie: {own.Location})");
-            return new InstallOutcome(InstallStatus.AlreadyCurrent, own.Version, false, null);
+            return new InstallOutcome(InstallStatus.AlreadyCurrent, own.Version);
         }
 
         // The own copy is updated only when its version is known, the package defines in-place
@@ -170,13 +170,13 @@ public sealed class InstallService(UpdateService service, PlatformInfo platform,
                        ? "sie aktualisiert sich nur auf die neueste Version."
                        : "er aktualisiert sie nicht. Mit „installiere“ legt er eine eigene Installation an."));
             // When no version was detected, the offered version is reported instead.
-            return new InstallOutcome(InstallStatus.OutsideInstaller, own.Version ?? offer.Version, false, null);
+            return new InstallOutcome(InstallStatus.OutsideInstaller, own.Version ?? offer.Version);
         }
 
         var before = own.Version;
         log.Info($"{offer.Name}: eigene Kopie {own.Version} → {offer.Version}, starte {Path.GetFileName(own.Location)} {string.Join(' ', args)}");
         // Without RunAsUser, the update runs through UserProcess with a five-minute limit.
-        var run = RunAsUser ?? ((file, v, token) => UserProcess.RunAsync(file, v, token, null, TimeSpan.FromMinutes(5), false));
+        var run = RunAsUser ?? ((file, v, token) => UserProcess.RunAsync(file, v, token, timeout: TimeSpan.FromMinutes(5)));
         var result = await run(own.Location!, args, ct);
         if (result.Combined.Length > 0)
             log.Detail(result.Combined);

@@ -6,22 +6,22 @@ public enum InstallStatus
     /// <summary>Freshly installed or updated.</summary>
     Installed,
 
-    /// <summary>The installed launcher was verified.</summary>
+    /// <summary>Verified only: the package was downloaded and checked; nothing was installed.</summary>
     Verified,
 
-    /// <summary>The installed launcher already claims this version; nothing to do.</summary>
+    /// <summary>The installed version is already the offered one or newer; nothing to do.</summary>
     AlreadyCurrent,
 
-    /// <summary>The installed launcher was not built by this installer; left untouched.</summary>
+    /// <summary>The program is a copy this installer did not install; left untouched.</summary>
     OutsideInstaller,
 
-    /// <summary>The installer updated its own copy.</summary>
+    /// <summary>The user's own copy was updated through its own update command.</summary>
     UpdatedOwnCopy,
 
     /// <summary>An update was not applied.</summary>
     NotApplied,
 
-    /// <summary>The installer is updating itself.</summary>
+    /// <summary>The program updates itself; left untouched.</summary>
     SelfUpdating,
 
     /// <summary>Machine-wide install needs elevation; the caller should relaunch with admin rights.</summary>

@@ -3,8 +3,8 @@ using Belbetec.Installer.Security;
 
 namespace Belbetec.Installer.Install;
 
-/// <summary>Plattformpakete, die dauerhaft an eine eingerichtete Paketquelle gebunden bleiben (APT, DNF, Homebrew). Die Datei wird nicht geladen: das Paketverwaltungswerkzeug verschafft sich die Pakete aus der Quelle.</summary>
-public sealed partial class PackageSourceHandler : InstallHandler
+/// <summary>Plattformpakete, die dauerhaft an eine eingerichtete Paketquelle gebunden bleiben (APT, DNF, pacman, Homebrew). Die Datei wird nicht geladen: das Paketverwaltungswerkzeug verschafft sich die Pakete aus der Quelle.</summary>
+public sealed class PackageSourceHandler : InstallHandler
 {
     public override string Type => "paketquelle";
     public override IReadOnlyCollection<string> Platforms { get; } = new[] { "linux", "macos" };

@@ -1,11 +1,7 @@
-#region
-
 using Belbetec.Installer.Model;
 using Belbetec.Installer.Platform;
 using Belbetec.Installer.Security;
 using Belbetec.Installer.Service;
-
-#endregion
 
 namespace Belbetec.Installer.Install;
 
@@ -227,16 +223,16 @@ public sealed partial class UninstallService(
         }
         // The package name goes in through an environment variable, not into the command text, so
         // characters in it cannot change the PowerShell command.
-        var r = await ProcessRunner.RunAsync(Path.Combine(Environment.SystemDirectory, "WindowsPowerShell", "v1.0",
+        var result = await ProcessRunner.RunAsync(Path.Combine(Environment.SystemDirectory, "WindowsPowerShell", "v1.0",
                 "powershell.exe"),
             ["-NoProfile", "-NonInteractive", "-ExecutionPolicy", "Bypass", "-Command",
                 "$ErrorActionPreference = 'Stop'; Get-AppxPackage -Name $env:BELBETEC_INSTALLER_PAKET | Remove-AppxPackage"],
             ct,
             env: new Dictionary<string, string> { ["BELBETEC_INSTALLER_PAKET"] = p.PackageName });
-        if (r.Combined.Length > 0)
-            log.Detail(r.Combined);
-        if (r.ExitCode != 0)
-            throw new InstallerException("Remove-AppxPackage meldet einen Fehler: " + Elevation.Tail(r.Combined, 4), 1);
+        if (result.Combined.Length > 0)
+            log.Detail(result.Combined);
+        if (result.ExitCode != 0)
+            throw new InstallerException("Remove-AppxPackage meldet einen Fehler: " + Elevation.Tail(result.Combined, 4), 1);
     }
 
     [System.Runtime.InteropServices.LibraryImport("kernel32.dll")]
@@ -244,7 +240,7 @@ public sealed partial class UninstallService(
 
     [System.Runtime.InteropServices.LibraryImport("shell32.dll", StringMarshalling = System.Runtime.InteropServices.StringMarshalling.Utf16,
         SetLastError = true)]
-    private static unsafe partial IntPtr CommandLineToArgvW(string line, out int count);
+    private static partial IntPtr CommandLineToArgvW(string line, out int count);
 
     /// <summary>
     ///     Aufteilung einer Befehlszeile in argv – <c>CommandLineToArgvW</c>, dieselbe Zerlegung wie bei

@@ -4,7 +4,7 @@ namespace Belbetec.Installer.Install;
 public enum UninstallStatus
 {
     /// <summary>
-    /// The uninstall finished and the launcher was removed.
+    /// The uninstall finished and the program was removed.
     /// </summary>
     Removed,
     /// <summary>

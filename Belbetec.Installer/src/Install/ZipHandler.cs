@@ -68,7 +68,7 @@ public sealed class ZipHandler : InstallHandler
         ctx.Log.Info("kopiere nach " + dest);
         FileOps.ReplaceDirectory(src, dest, ctx.Log);
 
-        // Installing an archive never requires logging out.
+        // Installing an archive never requires a restart.
         return new InstallResult(false);
     }
 }
