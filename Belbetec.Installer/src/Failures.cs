@@ -13,10 +13,10 @@ public class InstallerException(string message, int exitCode = 1, Exception? inn
 /// <summary>The release needs a newer installer than this one. Exits 3.</summary>
 public sealed class NewerInstallerRequiredException(string message) : InstallerException(message, 3);
 
-/// <summary>The user refused the start prompt. Exits 1.</summary>
+/// <summary>A program could not be started as the signed-in user; the caller falls back to the elevated start. Exits 1.</summary>
 public sealed class UserStartException(string message) : InstallerException(message, 1);
 
-/// <summary>The product is running and the operation's service stop was withheld. Exits 1.</summary>
+/// <summary>The program is running and the caller did not allow stopping it. Exits 1.</summary>
 public sealed class ProgramRunningException(string message) : InstallerException(message);
 
 /// <summary>A published release that would not verify. Exits 4.</summary>

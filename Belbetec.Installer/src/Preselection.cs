@@ -35,7 +35,7 @@ public static partial class Preselection
     public static string? Resolve(string? path, string? handedOver)
         => FromFileName(path) is { } project         ? project :
            handedOver is not null && UpdateService.IsValidProject(handedOver) ? handedOver :
-           (string?)null;
+           null;
 
     // "belbetec-installer-werkstatt-windows.exe" / "belbetec-installer-werkstatt-windows (2).exe"
     [GeneratedRegex(@"^belbetec-installer[-_ ](?<p>[a-z0-9][a-z0-9-]*?)(-(windows|linux|macos)(-[a-z0-9]+)?)?( ?\(\d+\))?$")]

@@ -1,6 +1,3 @@
-using System.IO;
-using System.Net.Http;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace Belbetec.Installer.Model;

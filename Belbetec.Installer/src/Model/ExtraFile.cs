@@ -1,4 +1,3 @@
-using System.IO;
 using System.Text.Json.Serialization;
 
 namespace Belbetec.Installer.Model;

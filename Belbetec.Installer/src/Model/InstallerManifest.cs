@@ -1,4 +1,3 @@
-using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace Belbetec.Installer.Model;
@@ -35,14 +34,14 @@ public sealed class Package
     [JsonPropertyName("os")] public string Os { get; set; } = "";
     [JsonPropertyName("arch")] public string Arch { get; set; } = "";
     [JsonPropertyName("typ")] public string Type { get; set; } = "";
-    /// <summary>"system" or "user".</summary>
+    /// <summary>"system" or "benutzer".</summary>
     [JsonPropertyName("bereich")] public string Scope { get; set; } = "";
     [JsonPropertyName("datei")] public string? File { get; set; }
     [JsonPropertyName("sha256")] public string? Sha256 { get; set; }
     [JsonPropertyName("groesse")] public long? Size { get; set; }
     [JsonPropertyName("parameter")] public List<string>? Arguments { get; set; }
     /// <summary>Target path: {programme|bin|dienste}/... (scope "system") or
-    /// {benutzer-programme|benutzer-bin|benutzer-daten}/... (scope "user").</summary>
+    /// {benutzer-programme|benutzer-bin|benutzer-daten}/... (scope "benutzer").</summary>
     [JsonPropertyName("ziel")] public string? Target { get; set; }
     [JsonPropertyName("paket")] public string? PackageName { get; set; }
     [JsonPropertyName("schluessel")] public string? KeyFingerprint { get; set; }

@@ -112,8 +112,8 @@ public static partial class ManifestValidator
         if (p.Arguments is { } arguments
             && (arguments.Count > 64 || arguments.Any(a => a is null || a.Length > 1000 || a.Contains('\0'))))
             return "parameter ungültig";
-        if (handler.NeedsTarget && TargetPaths.Problem(p.Target, p.Scope) is { } target)
-            return target;
+        if (handler.NeedsTarget && TargetPaths.Problem(p.Target, p.Scope) is { } targetProblem)
+            return targetProblem;
         if (p.PackageName is not null && !PackageName().IsMatch(p.PackageName))
             return "paket ist kein erlaubter Paketname";
         if (p.KeyFingerprint is not null && !Fingerprint().IsMatch(p.KeyFingerprint))
@@ -125,7 +125,7 @@ public static partial class ManifestValidator
             return "weitere_dateien, abfragen, schritte, entfernen_schritte und aktualisiert_sich_selbst gibt es nur bei typ dienst";
         if (p.Type != "claude-plugin" && p.ClaudePlugin is not null)
             return "claude_plugin gibt es nur bei typ claude-plugin";
-        // Stopping a running program requires a command detection, and only exe packages have one.
+        // Stopping a running program is offered only for exe packages with a command detection.
         if (p.StopRunning && (p.Type != "exe" || p.Detection?.Kind != "befehl"))
             return "laufendes_beenden gibt es nur bei typ exe mit erkennung.art befehl";
         // The type's own shape check runs before detection, so its reason wins when both are
@@ -140,8 +140,8 @@ public static partial class ManifestValidator
     /// <summary>The shape of a dienst package: its extra files, prompts and steps.</summary>
     internal static string? ServicePackageProblem(Package p)
     {
-        // The folder of ziel is everything before its last slash; for "{ziel-daten}/app/prog" that
-        // is "{ziel-daten}/app". A target with no slash, or only a leading one, has no folder, and
+        // The folder of ziel is everything before its last slash; for "{benutzer-daten}/app/prog" that
+        // is "{benutzer-daten}/app". A target with no slash, or only a leading one, has no folder, and
         // then every extra file fails.
         string? directory = p.Target is { } t && t.LastIndexOf('/') is > 0 and var cut
             ? t[..cut]
@@ -159,8 +159,8 @@ public static partial class ManifestValidator
                 if (!Sha256().IsMatch(extra.Sha256))
                     return $"weitere_dateien: sha256 von {extra.File} fehlt";
                 if (extra.Size <= 0) return $"weitere_dateien: groesse von {extra.File} fehlt";
-                if (TargetPaths.Problem(extra.Target, p.Scope) is { } against)
-                    return $"weitere_dateien: {against}";
+                if (TargetPaths.Problem(extra.Target, p.Scope) is { } targetProblem)
+                    return $"weitere_dateien: {targetProblem}";
                 // The pieces sit next to the program, in the folder of ziel.
                 int extraCut = extra.Target.LastIndexOf('/');
                 // An extra file must sit in exactly the folder of ziel, not a subfolder, and must
@@ -201,12 +201,12 @@ public static partial class ManifestValidator
         // Steps are required: a dienst package needs one to twelve of them.
         if (p.Steps is not { Count: > 0 and <= 12 } steps) return "schritte fehlen (1 bis 12)";
         if (StepsProblem(steps, names, p, "schritte") is { } stepsProblem) return stepsProblem;
-        if (p.RemoveSteps is { } back)
+        if (p.RemoveSteps is { } removeSteps)
         {
-            if (back.Count is > 12 or 0) return "entfernen_schritte: 1 bis 12";
+            if (removeSteps.Count is > 12 or 0) return "entfernen_schritte: 1 bis 12";
             // Removal steps see only the built-in placeholders, because the prompt answers are not
             // available at removal time.
-            return StepsProblem(back, [.. StepPlaceholders], p, "entfernen_schritte");
+            return StepsProblem(removeSteps, [.. StepPlaceholders], p, "entfernen_schritte");
         }
         return null;
     }
@@ -243,7 +243,7 @@ public static partial class ManifestValidator
         return null;
     }
 
-    /// <summary>Who this plugin is, wherever the product puts it.</summary>
+    /// <summary>The shape of a claude-plugin package: its marketplace, plugins, program and argument lists.</summary>
     internal static string? ClaudePluginProblem(Package p)
     {
         ClaudePluginInfo? plugin = p.ClaudePlugin;
@@ -265,9 +265,9 @@ public static partial class ManifestValidator
             return "claude_plugin: programm muss unter Windows eine .exe sein";
         // These argument lists are passed as they are: placeholders are forbidden in them, and
         // only their count and characters are limited.
-        foreach ((string field, List<string>? called) in new[]
+        foreach ((string field, List<string>? arguments) in new[]
             { ("einrichten", plugin.Setup), ("vor_update", plugin.BeforeUpdate), ("entfernen", plugin.Remove) })
-            if (called is not null && (called.Count > 16 || called.Any(a => a is null
+            if (arguments is not null && (arguments.Count > 16 || arguments.Any(a => a is null
                     || a.Contains('\0') || a.Length > 200 || Placeholder().IsMatch(a))))
                 return $"claude_plugin: {field} ist ungültig (höchstens 16 Argumente, ohne Platzhalter und Steuerzeichen)";
         // The product's folder needs at least two parts after the placeholder.
@@ -347,7 +347,7 @@ public static partial class ManifestValidator
     private static bool IsPlaceholderOrAbsolute(string s) =>
         // A placeholder followed by a path, or an absolute path.
         s.StartsWith('{') ? s.Contains("}/")
-        : System.IO.Path.IsPathFullyQualified(s) || s.StartsWith('/');
+        : Path.IsPathFullyQualified(s) || s.StartsWith('/');
 
     private static bool IsHttpsUrl(string s) =>
         Uri.TryCreate(s, UriKind.Absolute, out Uri? u) && u.Scheme == Uri.UriSchemeHttps;

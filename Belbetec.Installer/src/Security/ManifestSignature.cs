@@ -37,7 +37,7 @@ public sealed class ManifestSignature(IEnumerable<string> publicKeys)
         byte[] signature;
         try { signature = Convert.FromBase64String(signatureText.Trim()); }
         catch (FormatException) { return false; }
-        if (signature.Length != Ed25519PublicKeyParameters.KeySize * 2) return false;
+        if (signature.Length != Ed25519PrivateKeyParameters.SignatureSize) return false;
         foreach (var key in keys)
         {
             var signer = new Ed25519Signer();

@@ -45,9 +45,9 @@ public sealed class OpenPgpKey
             var found = Convert.ToHexString(ring.GetPublicKey().GetFingerprint());
             if (!string.Equals(found, fingerprint, StringComparison.OrdinalIgnoreCase)) continue;
             var keyring = ring.GetEncoded();
-            var text = new MemoryStream();
-            using (var armor = new ArmoredOutputStream(text)) ring.Encode(armor);
-            return new OpenPgpKey(found, keyring, System.Text.Encoding.ASCII.GetString(text.ToArray()));
+            var armored = new MemoryStream();
+            using (var armor = new ArmoredOutputStream(armored)) ring.Encode(armor);
+            return new OpenPgpKey(found, keyring, System.Text.Encoding.ASCII.GetString(armored.ToArray()));
         }
         throw new VerificationException($"Schlüssel der Paketquelle hat nicht den Fingerabdruck {fingerprint}");
     }

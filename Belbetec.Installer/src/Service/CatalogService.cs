@@ -29,11 +29,10 @@ public sealed record ProductOffer(string Project, ReleaseInfo Release, Installer
     /// </summary>
     public bool Installable => Package is not null;
 
-    /// Der unterschriebene Text des Installer-Manifests und die Signatur darüber; <c>null</c> bei Releases ohne Signatur.
+    /// Der unterschriebene Text des Installer-Manifests und die Signatur darüber.
     public byte[]? ManifestBytes { get; init; }
     /// <summary>
-    /// Either both signature properties are set or neither is, according to the ManifestBytes
-    /// comment.
+    /// Set together with ManifestBytes.
     /// </summary>
     public string? ManifestSignatureText { get; init; }
 }

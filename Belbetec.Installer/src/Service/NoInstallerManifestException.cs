@@ -1,7 +1,7 @@
 namespace Belbetec.Installer.Service;
 
 /// <summary>
-/// The base constructor receives 3 as its second argument.
+/// The release has no installer.json, so the installer cannot install it. Exits 3.
 /// </summary>
 public sealed class NoInstallerManifestException : InstallerException
 {

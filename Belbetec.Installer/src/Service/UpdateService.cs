@@ -93,15 +93,15 @@ public sealed class UpdateService(Uri baseUri) : IDisposable
             var tooLarge = $"Antwort von {uri} ist größer als {maxBytes} Bytes";
             if (response.Content.Headers.ContentLength > maxBytes) throw new InstallerException(tooLarge);
             await using var stream = await response.Content.ReadAsStreamAsync(ct);
-            var result = new MemoryStream();
+            var body = new MemoryStream();
             var buffer = new byte[81920];
             int n;
             while ((n = await stream.ReadAsync(buffer, ct)) > 0)
             {
-                if (result.Length + n > maxBytes) throw new InstallerException(tooLarge);
-                result.Write(buffer, 0, n);
+                if (body.Length + n > maxBytes) throw new InstallerException(tooLarge);
+                body.Write(buffer, 0, n);
             }
-            return result.ToArray();
+            return body.ToArray();
         }
         catch (Exception ex) when (IsNetworkFailure(ex, ct))
         {
