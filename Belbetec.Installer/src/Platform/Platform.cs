@@ -200,8 +200,8 @@ public static partial class TargetPaths
     private static string Root(string placeholder, PlatformInfo platform)
     {
         var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-        // Arm order matters: the macOS arms come before the catch-all arms, and any OS other than
-        // windows or macos falls through to the Linux-style roots. Placeholder names that no arm
+        // Arm order matters: the windows and macOS arms come before the catch-all arms, so any other
+        // OS gets the Linux-style roots where a placeholder has them. Placeholder names that no arm
         // matches throw.
         return (platform.Os, placeholder) switch
         {
@@ -283,7 +283,7 @@ public static class UserProcess
         var environmentBlock = IntPtr.Zero;
         var stdoutRead = IntPtr.Zero; var stdoutWrite = IntPtr.Zero;
         var stderrRead = IntPtr.Zero; var stderrWrite = IntPtr.Zero;
-        var stdin = IntPtr.Zero; var devNull = IntPtr.Zero;
+        var stdin = IntPtr.Zero; var stdinWrite = IntPtr.Zero;
         var pi = new PROCESS_INFORMATION();
         try
         {
@@ -293,12 +293,12 @@ public static class UserProcess
             Pipe(&sa, out stderrRead, out stderrWrite);
             // The child gets the read end of this pipe as stdin; the write end is closed after
             // start, so the child reads end of file at once.
-            Pipe(&sa, out stdin, out devNull);
+            Pipe(&sa, out stdin, out stdinWrite);
             // Our own ends must not be inherited; otherwise the child would hold the write side
             // open and ReadToEnd would never finish.
             SetHandleInformation(stdoutRead, HANDLE_FLAG_INHERIT, 0);
             SetHandleInformation(stderrRead, HANDLE_FLAG_INHERIT, 0);
-            SetHandleInformation(devNull, HANDLE_FLAG_INHERIT, 0);
+            SetHandleInformation(stdinWrite, HANDLE_FLAG_INHERIT, 0);
 
             var si = new STARTUPINFO
             {
@@ -330,7 +330,7 @@ public static class UserProcess
             if (environmentBlock != IntPtr.Zero) Marshal.FreeHGlobal(environmentBlock);
             // The child's ends are closed in every case; after start, only the child keeps the
             // write ends, so the reads end when it exits.
-            CloseIfOpen(ref stdoutWrite); CloseIfOpen(ref stderrWrite); CloseIfOpen(ref stdin); CloseIfOpen(ref devNull);
+            CloseIfOpen(ref stdoutWrite); CloseIfOpen(ref stderrWrite); CloseIfOpen(ref stdin); CloseIfOpen(ref stdinWrite);
         }
 
         // StreamReader räumt den Handle auf; SafeFileHandle umschließt ihn sofort.
@@ -448,8 +448,7 @@ public static class ShellToken
             using (shellToken)
             {
                 if (!Native.OpenProcessToken(Native.GetCurrentProcess(), TOKEN_QUERY, out var own)) throw new Win32Exception(Marshal.GetLastWin32Error());
-                SafeAccessTokenHandle? ownHandle = own;
-                try
+                using (own)
                 {
                     // A shell token from a different account would start programs in a foreign
                     // profile, so the accounts must match.
@@ -460,7 +459,6 @@ public static class ShellToken
                             "Profil: bitte ohne Adminrechte über die Befehlszeile installieren: belbetec-installer installiere <produkt>",
                             2);
                 }
-                finally { ownHandle?.Dispose(); }
                 // An impersonation-level primary duplicate is required by CreateProcessWithTokenW.
                 if (!Native.DuplicateTokenEx(shellToken, TOKEN_DUPLICATE | TOKEN_ASSIGN_PRIMARY | TOKEN_QUERY | TOKEN_ADJUST_DEFAULT | TOKEN_ADJUST_SESSIONID,
                         IntPtr.Zero, SecurityImpersonation, TokenPrimary, out var primary))

@@ -282,20 +282,20 @@ public sealed class LocalSetup(PlatformInfo platform, Log log)
     {
         // A unique temp name keeps parallel runs from overwriting each other's task XML; the
         // finally block removes it whether schtasks succeeds or not.
-        var xml = Path.Combine(Path.GetTempPath(), "belbetec-installer-aufgabe-" + Guid.NewGuid().ToString("N") + ".xml");
+        var xmlFile = Path.Combine(Path.GetTempPath(), "belbetec-installer-aufgabe-" + Guid.NewGuid().ToString("N") + ".xml");
         var account = Environment.UserDomainName + "\\" + Environment.UserName;
         // Written as UTF-16 (Encoding.Unicode), which includes a byte-order mark.
-        await File.WriteAllTextAsync(xml, SetupFiles.WindowsTaskXml(exe, account, Environment.IsPrivilegedProcess),
-            System.Text.Encoding.Unicode, ct);
+        await File.WriteAllTextAsync(xmlFile, SetupFiles.WindowsTaskXml(exe, account, Environment.IsPrivilegedProcess),
+            Encoding.Unicode, ct);
         try
         {
             var result = await ProcessRunner.RunAsync("schtasks.exe",
-                ["/Create", "/F", "/TN", "\\belbetec\\belbetec Installer Update", "/XML", xml], ct);
+                ["/Create", "/F", "/TN", "\\belbetec\\belbetec Installer Update", "/XML", xmlFile], ct);
             if (result.ExitCode != 0) throw new InstallerException(Elevation.Tail(result.Combined));
         }
         finally
         {
-            File.Delete(xml);
+            File.Delete(xmlFile);
         }
     }
 

@@ -13,7 +13,7 @@ public static class SetupFiles
 
     /// <summary>
     /// The XML declaration says UTF-16, so whoever writes this text to a file for the task
-    /// scheduler must encode it as UTF-16 to match. Every caller-supplied value goes through X so
+    /// scheduler must encode it as UTF-16 to match. Every caller-supplied value goes through XmlEscape so
     /// characters such as &amp;, &lt; and quotes cannot break the markup.
     /// </summary>
     public static string WindowsTaskXml(string executable, string user, bool highest = true)
@@ -25,7 +25,7 @@ public static class SetupFiles
             + "  <RegistrationInfo>\r\n"
             + "    <Author>belbetec Computer &amp; Software e.U.</Author>\r\n"
             + "    <Description>Hält die mit dem belbetec Installer installierten Programme aktuell.</Description>\r\n"
-            + "    <URI>" + X(@"\belbetec\belbetec Installer Update") + "</URI>\r\n  </RegistrationInfo>\r\n"
+            + "    <URI>" + XmlEscape(@"\belbetec\belbetec Installer Update") + "</URI>\r\n  </RegistrationInfo>\r\n"
             + "  <Triggers>\r\n"
             + "    <CalendarTrigger>\r\n"
             + "      <StartBoundary>2026-01-01T12:00:00</StartBoundary>\r\n"
@@ -34,7 +34,7 @@ public static class SetupFiles
             + "    </CalendarTrigger>\r\n  </Triggers>\r\n"
             + "  <Principals>\r\n"
             + "    <Principal id=\"Benutzer\">\r\n"
-            + "      <UserId>" + X(user) + "</UserId>\r\n"
+            + "      <UserId>" + XmlEscape(user) + "</UserId>\r\n"
             + "      <LogonType>InteractiveToken</LogonType>\r\n"
             + "      <RunLevel>" + (highest ? "HighestAvailable" : "LeastPrivilege") + "</RunLevel>\r\n    </Principal>\r\n  </Principals>\r\n"
             + "  <Settings>\r\n"
@@ -47,8 +47,8 @@ public static class SetupFiles
             + "    <Enabled>true</Enabled>\r\n  </Settings>\r\n"
             + "  <Actions Context=\"Benutzer\">\r\n"
             + "    <Exec>\r\n"
-            + "      <Command>" + X(executable) + "</Command>\r\n"
-            + "      <Arguments>" + X(arguments) + "</Arguments>\r\n    </Exec>\r\n  </Actions>\r\n</Task>";
+            + "      <Command>" + XmlEscape(executable) + "</Command>\r\n"
+            + "      <Arguments>" + XmlEscape(arguments) + "</Arguments>\r\n    </Exec>\r\n  </Actions>\r\n</Task>";
     }
 
     /// Service für die Zeitplanung unter systemd.
@@ -65,7 +65,7 @@ public static class SetupFiles
     /// SecurityElement.Escape replaces &amp;, &lt;, &gt;, quotes and apostrophes with entities; the
     /// ?? guarantees a string so the concatenation never receives null.
     /// </summary>
-    private static string X(string s) => SecurityElement.Escape(s) ?? "";
+    private static string XmlEscape(string s) => SecurityElement.Escape(s) ?? "";
 
     /// Setzt einen argv-Eintrag für systemd in Anführungszeichen; Backslashes, Anführungszeichen und Prozentzeichen werden maskiert.
     public static string SystemdQuote(string s) =>

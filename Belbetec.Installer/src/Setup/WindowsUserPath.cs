@@ -42,8 +42,7 @@ public static partial class WindowsUserPath
         }
         // Every matching spelling is dropped, so duplicates such as "C:\x" and "C:\x\" all
         // disappear; the empty pieces and the remaining entries stay as written.
-        IEnumerable<string> rest = current.Split(';').Where(e => !Same(e, dir));
-        return string.Join(';', rest);
+        return string.Join(';', current.Split(';').Where(e => !Same(e, dir)));
     }
 
     private static bool Contains(string current, string dir) =>
