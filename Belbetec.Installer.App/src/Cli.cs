@@ -1,4 +1,6 @@
+using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
 using Belbetec.Installer.Install;
 using Belbetec.Installer.Model;
 using Belbetec.Installer.Platform;
@@ -133,15 +135,15 @@ internal static class Cli
         var o = new Options { Raw = args };
         for (int i = 0; i < args.Length; i++)
         {
-            var a = args[i];
-            switch (a)
+            var arg = args[i];
+            switch (arg)
             {
                 // only after the verb; as the first word, "--version" is the verb itself
                 case "--version" when o.Command is not null:
-                    o.Version = Next(args, ref i, a);
+                    o.Version = Next(args, ref i, arg);
                     break;
                 case "--quelle":
-                    o.Source = Next(args, ref i, a);
+                    o.Source = Next(args, ref i, arg);
                     break;
                 case "--silent": case "--still":
                     o.Silent = true;
@@ -170,7 +172,7 @@ internal static class Cli
                     o.NoSetup = true;
                     break;
                 case "--wert":
-                    string value = Next(args, ref i, a);
+                    string value = Next(args, ref i, arg);
                     int eq = value.IndexOf('=');
                     if (eq <= 0) throw new InstallerException("--wert erwartet name=wert", 2);
                     // The text is split at the first '=', so the value may itself contain '=':
@@ -182,16 +184,16 @@ internal static class Cli
                     // Entries from the file overwrite same-named --wert values given earlier on
                     // the line, and later --wert values overwrite them, so command-line order
                     // decides.
-                    foreach (var (k, v) in Session.ReadValuesFile(Next(args, ref i, a)))
+                    foreach (var (k, v) in Session.ReadValuesFile(Next(args, ref i, arg)))
                         o.Values[k] = v;
                     break;
                 default:
                     // An unknown "--" word is refused only once a verb is known; as the first word
                     // it becomes the command and fails later in RunAsync with exit code 2.
-                    if (a.StartsWith("--", StringComparison.Ordinal) && o.Command is not null)
-                        throw new InstallerException("unbekannter Schalter " + a, 2);
-                    if (o.Command is null) o.Command = a;
-                    else o.Positional.Add(a);
+                    if (arg.StartsWith("--", StringComparison.Ordinal) && o.Command is not null)
+                        throw new InstallerException("unbekannter Schalter " + arg, 2);
+                    if (o.Command is null) o.Command = arg;
+                    else o.Positional.Add(arg);
                     break;
             }
         }
@@ -362,7 +364,7 @@ internal static class Cli
 
         // The appended --intern-neu sets FromNewer in the new copy, so that copy throws instead of
         // handing over again.
-        var started = await s.StartNewerAsync([.. o.Raw, "--intern-neu"], ancestor: true, ct);
+        var started = await s.StartNewerAsync([.. o.Raw, "--intern-neu"], waitForExit: true, ct);
         if (started is null)
         {
             // nothing to hand over to
@@ -415,7 +417,7 @@ internal static class Cli
             return code;
         }
 
-        // Only a fresh installation sets up the installer.
+        // Only an installation or update that ran sets up the installer.
         if (outcome.Status == InstallStatus.Installed)
             await SetupIfWantedAsync(s, o, ct);
 
@@ -437,8 +439,8 @@ internal static class Cli
                 LogFile = s.Log.FilePath,
             }, JsonContext.Default.ResultView);
 
-        // NotApplied gives 1 only for interactive runs; in the daily task it gives 0, or 3010 when a
-        // reboot is pending.
+        // NotApplied gives 1 except in the daily task, where it gives 0, or 3010 when a reboot is
+        // pending.
         return outcome.Status == InstallStatus.NotApplied && !o.Background ? 1 : outcome.RebootRequired ? 3010 : 0;
     }
 
@@ -475,7 +477,7 @@ internal static class Cli
 
     private static string ReadHidden()
     {
-        var chars = new System.Text.StringBuilder();
+        var chars = new StringBuilder();
         while (true)
         {
             var key = Console.ReadKey(true);
@@ -530,21 +532,21 @@ internal static class Cli
         }
 
         var outcome = await s.Uninstaller.UninstallAsync(product, latest, ct);
-        var status = 0;
+        var code = 0;
         if (outcome.Status == UninstallStatus.NeedsElevatedRestart)
         {
             if (o.Elevated) throw new InstallerException("Adminrechte fehlen trotz Neustart", 1);
             // Removal needs no version, so an empty string is passed with uninstall set.
-            status = await s.RunElevatedCopyAsync(product, "", null, ct, uninstall: true);
-            s.Log.Info(status == 0 ? $"{product} entfernt (Protokoll des Laufs mit Adminrechten im selben Ordner)" : $"Lauf mit Adminrechten meldet {status}");
+            code = await s.RunElevatedCopyAsync(product, "", null, ct, uninstall: true);
+            s.Log.Info(code == 0 ? $"{product} entfernt (Protokoll des Laufs mit Adminrechten im selben Ordner)" : $"Lauf mit Adminrechten meldet {code}");
         }
         else if (outcome.Status == UninstallStatus.NotInstalled)
         {
             // Nothing installed maps to 3, "not found".
-            status = 3;
+            code = 3;
         }
-        if (o.Json) WriteJson(new ResultView { Ok = status == 0, Product = product, Message = outcome.Warning ?? (outcome.Status == UninstallStatus.NotInstalled ? "nicht installiert" : status == 0 ? "entfernt" : $"Fehler {status} (Protokoll des Laufs mit Adminrechten)"), LogFile = s.Log.FilePath }, JsonContext.Default.ResultView);
-        return status;
+        if (o.Json) WriteJson(new ResultView { Ok = code == 0, Product = product, Message = outcome.Warning ?? (outcome.Status == UninstallStatus.NotInstalled ? "nicht installiert" : code == 0 ? "entfernt" : $"Fehler {code} (Protokoll des Laufs mit Adminrechten)"), LogFile = s.Log.FilePath }, JsonContext.Default.ResultView);
+        return code;
     }
 
     private static async Task<int> UpdateAllAsync(Session s, Options o, CancellationToken ct)
@@ -555,12 +557,12 @@ internal static class Cli
         {
             try
             {
-                var updatedSelf = await s.SelfUpdate.CheckAsync(ct);
-                if (updatedSelf is not null)
+                var info = await s.SelfUpdate.CheckAsync(ct);
+                if (info is not null)
                 {
-                    s.Log.Info($"neue Version {updatedSelf.Version} des belbetec Installers");
+                    s.Log.Info($"neue Version {info.Version} des belbetec Installers");
                     using var started = await s.StartNewerAsync(
-                        [.. o.Raw, "--intern-neu"], ancestor: true, ct);
+                        [.. o.Raw, "--intern-neu"], waitForExit: true, ct);
                     // The "using" disposes of the child process once its exit code has been read.
                     if (started is not null) return started.ExitCode;
                     // nothing to hand over to – carry on with what this installer knows
@@ -634,8 +636,8 @@ internal static class Cli
         foreach (var p in result.Problems) s.Log.Warning($"{p.Project}: {p.Message}");
         // Offer warnings go to the log at Detail level only, so "liste" and "status" do not print
         // them on the console as warnings.
-        foreach (var o in result.Offers)
-            foreach (var w in o.Warnings) s.Log.Detail($"{o.Project}: {w}");
+        foreach (var offer in result.Offers)
+            foreach (var w in offer.Warnings) s.Log.Detail($"{offer.Project}: {w}");
     }
 
     private static OfferView ToView(ProductOffer offer) => new()
@@ -651,5 +653,5 @@ internal static class Cli
     };
 
     private static void Print(LogLevel level, string text) { switch (level) { case LogLevel.Warning: Console.Error.WriteLine($"Warnung: {text}"); break; case LogLevel.Error: Console.Error.WriteLine($"Fehler: {text}"); break; default: Console.WriteLine(text); break; } }
-    private static void WriteJson<T>(T value, System.Text.Json.Serialization.Metadata.JsonTypeInfo<T> type) => Console.WriteLine(JsonSerializer.Serialize(value, type));
+    private static void WriteJson<T>(T value, JsonTypeInfo<T> type) => Console.WriteLine(JsonSerializer.Serialize(value, type));
 }

@@ -145,10 +145,10 @@ internal sealed class Session : IDisposable
 
     /// <summary>
     /// Starts the newer installer with <paramref name="args"/>; without <paramref name="info"/> it asks
-    /// for one and fetches it first. Null when there is none. With <paramref name="ancestor"/> this
+    /// for one and fetches it first. Null when there is none. With <paramref name="waitForExit"/> this
     /// process waits for the child, so that its exit code can be passed on.
     /// </summary>
-    public async Task<Process?> StartNewerAsync(IReadOnlyList<string> args, bool ancestor, CancellationToken ct,
+    public async Task<Process?> StartNewerAsync(IReadOnlyList<string> args, bool waitForExit, CancellationToken ct,
         SelfUpdateInfo? info = null, IReadOnlyDictionary<string, string>? environment = null)
     {
         if (info is null)
@@ -162,7 +162,7 @@ internal sealed class Session : IDisposable
             start.Environment[name] = value;
         Log.Info($"Starte den belbetec Installer {info.Version}: {info.Path}");
         var process = Process.Start(start) ?? throw new InstallerException("Start fehlgeschlagen: " + info.Path);
-        if (ancestor) await process.WaitForExitAsync(ct);
+        if (waitForExit) await process.WaitForExitAsync(ct);
         return process;
     }
 

@@ -8,7 +8,7 @@ namespace Belbetec.Installer.App.Gui;
 /// Anwendungsobjekt der GUI (Avalonia mit dem Fluent-Thema). Es lädt die Theme
 /// aus App.axaml und öffnet beim Start das Hauptfenster.
 /// </summary>
-public sealed class App : Avalonia.Application
+public sealed class App : Application
 {
     /// <summary>Initialisiert das Anwendungsobjekt und seine Ressourcen.</summary>
     public override void Initialize()

@@ -445,7 +445,7 @@ public sealed partial class MainWindow
         if (state.OutsideInstaller)
         {
             // Only a non-empty InPathUpdate list allows the program's own update.
-            bool updatePanel = package.Detection?.InPathUpdate is [_, ..];
+            bool ownUpdate = package.Detection?.InPathUpdate is [_, ..];
             PackageInfo.Text += $"\nInstalliert unter {state.Location} (nicht über den belbetec Installer).";
             string? version = state.Version;
             if (version is null)
@@ -461,7 +461,7 @@ public sealed partial class MainWindow
                     : "Aktuell";
                 InstallButton.IsEnabled = false;
             }
-            else if (updatePanel && offer.Release.Latest)
+            else if (ownUpdate && offer.Release.Latest)
             {
                 PackageInfo.Text += " „Update“ startet das eigene Update des Programms.";
                 InstallButton.Content = $"Update auf {offer.Version}";
@@ -470,7 +470,7 @@ public sealed partial class MainWindow
             }
             else
             {
-                PackageInfo.Text += updatePanel
+                PackageInfo.Text += ownUpdate
                     ? " Diese Kopie aktualisiert sich nur auf die neueste Version."
                     : " Der Installer aktualisiert diese Kopie nicht; das Programm bringt sein eigenes Update mit.";
                 InstallButton.Content = "Eigene Kopie";
@@ -502,7 +502,7 @@ public sealed partial class MainWindow
             || Products.SelectedItem is not ProductItem item)
             return;
 
-        Dictionary<string, string>? reported = null;
+        Dictionary<string, string>? answers = null;
         if (offer.Package!.Prompts is { Count: > 0 })
         {
             var dialog = new PromptWindow(offer.Package!, offer.Name);
@@ -519,7 +519,7 @@ public sealed partial class MainWindow
             // einem das Programm mitten in der Frage weggelaufen ist.
             if (dialog.Result is null || _busy)
                 return;
-            reported = dialog.Result;
+            answers = dialog.Result;
         }
 
         SetBusy(true);
@@ -527,14 +527,13 @@ public sealed partial class MainWindow
         try
         {
             InstallOutcome outcome = await Task.Run(() =>
-                _session.Installer.InstallAsync(offer, false, progress, _closing.Token, false, reported, true, true));
+                _session.Installer.InstallAsync(offer, false, progress, _closing.Token, false, answers, true, true));
             if (outcome.Status == InstallStatus.NeedsElevatedRestart)
             {
                 Progress.IsIndeterminate = true;
-                int code = await _session.RunElevatedCopyAsync(offer.Project, offer.Version, reported, _closing.Token);
+                int code = await _session.RunElevatedCopyAsync(offer.Project, offer.Version, answers, _closing.Token);
                 // Exit code 3010 counts as success but requires a restart.
-                bool done = code is 0 or 3010;
-                if (!done)
+                if (code is not (0 or 3010))
                     throw new InstallerException(
                         $"Installation mit Adminrechten meldet Fehler {code}. "
                         + $"Protokoll im Ordner {Path.GetDirectoryName(_session.Log.FilePath)}", code);
@@ -545,9 +544,7 @@ public sealed partial class MainWindow
             bool firstSetup = !_session.Setup.IsSetUp;
             await Task.Run(() => _session.SetupIfMissingAsync(_closing.Token));
 
-            // outcome is never null here; the first branch therefore never applies.
-            StatusText.Text = outcome is null ? offer.Name + " " + offer.Version + " ist installiert."
-                : outcome.Warning is { } warning ? offer.Name + ": " + warning + (outcome.RebootRequired ? " Bitte den Rechner neu starten." : "")
+            StatusText.Text = outcome.Warning is { } warning ? offer.Name + ": " + warning + (outcome.RebootRequired ? " Bitte den Rechner neu starten." : "")
                 : outcome.Status == InstallStatus.AlreadyCurrent ? offer.Name + " " + outcome.Version + " ist aktuell."
                 : outcome.Status == InstallStatus.OutsideInstaller ? offer.Name + " liegt als eigene Kopie vor; der belbetec Installer hat nichts geändert."
                 : outcome.Status == InstallStatus.UpdatedOwnCopy ? offer.Name + " ist auf " + outcome.Version + " aktualisiert."
@@ -579,11 +576,11 @@ public sealed partial class MainWindow
         // Runs after finally, so the state is re-read even after a failure. A cancellation has
         // already returned earlier.
         item.State = await Task.Run(() => _session.Installer.DetectAsync(item.Latest, _closing.Token));
-        object? snapshot = Products.ItemsSource;
+        var snapshot = Products.ItemsSource;
         // Resetting ItemsSource makes the list redraw the changed state, since ProductItem is not
         // seen to report changes.
         Products.ItemsSource = null;
-        Products.ItemsSource = (System.Collections.IEnumerable?)snapshot;
+        Products.ItemsSource = snapshot;
         Products.SelectedItem = item;
     }
 
@@ -639,9 +636,9 @@ public sealed partial class MainWindow
         }
 
         item.State = await Task.Run(() => _session.Installer.DetectAsync(item.Latest, _closing.Token));
-        object? snapshot = Products.ItemsSource;
+        var snapshot = Products.ItemsSource;
         Products.ItemsSource = null;
-        Products.ItemsSource = (System.Collections.IEnumerable?)snapshot;
+        Products.ItemsSource = snapshot;
         Products.SelectedItem = item;
     }
 

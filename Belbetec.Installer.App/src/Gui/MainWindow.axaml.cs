@@ -91,7 +91,7 @@ public sealed partial class MainWindow : Window
                 return;
             }
             Program.ShowWindow = null;
-            // Cancelling first, then Dispose, lets running tasks end before the session is
+            // Cancel before Dispose, so running tasks are told to stop before the session is
             // released.
             _closing.Cancel();
             _session.Dispose();

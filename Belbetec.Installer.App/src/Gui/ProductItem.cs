@@ -65,10 +65,10 @@ public sealed class ProductItem
                 return !State.OutsideInstaller || Latest.Package?.Detection?.InPathUpdate is { Count: > 0 }
                     ? $"{current} installiert, Update auf {Latest.Version}"
                     : $"{current} installiert, eigene Kopie";
-            // This is reached only when the installed version is not older than the latest.
-            if (State.Version is { } here && Channel.IsAhead(State, Latest.Version,
+            // Reached when the installed version is unknown or not older than the latest.
+            if (State.Version is { } installed && Channel.IsAhead(State, Latest.Version,
                     Latest.Package?.SelfUpdating ?? false))
-                return Channel.AheadText(here, Latest.Version);
+                return Channel.AheadText(installed, Latest.Version);
             return $"{State.Version ?? "installiert"}, aktuell";
         }
     }
